@@ -1,0 +1,32 @@
+namespace ICSharpCode.SharpZipLib.Core
+{
+	/// <summary>
+	/// Delegate invoked when a file has been completely processed.
+	/// </summary>
+	public delegate void CompletedFileHandler(object sender, ScanEventArgs e);
+
+	/// <summary>
+	/// Delegate invoked when a directory failure is detected.
+	/// </summary>
+	public delegate void DirectoryFailureHandler(object sender, ScanFailureEventArgs e);
+
+	/// <summary>
+	/// Delegate invoked when a file failure is detected.
+	/// </summary>
+	public delegate void FileFailureHandler(object sender, ScanFailureEventArgs e);
+
+	/// <summary>
+	/// Delegate invoked before starting to process a directory.
+	/// </summary>
+	public delegate void ProcessDirectoryHandler(object sender, DirectoryEventArgs e);
+
+	/// <summary>
+	/// Delegate invoked before starting to process a file.
+	/// </summary>
+	public delegate void ProcessFileHandler(object sender, ScanEventArgs e);
+
+	/// <summary>
+	/// Delegate invoked during processing of a file or directory.
+	/// </summary>
+	public delegate void ProgressHandler(object sender, ProgressEventArgs e);
+}
