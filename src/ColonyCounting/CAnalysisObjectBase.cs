@@ -76,7 +76,7 @@ public abstract class CAnalysisObjectBase {
 
         // set the image rect if the input rectangle is empty
         if (measRect == CRect.r(0, 0, 0, 0)) {
-            measRect.BottomRight(m_pOwnerGel.GetSize() - CSize.sz(1, 1));     // GetSize returns width and height, not highest pixel
+            measRect.BottomRight = CPoint.pt(m_pOwnerGel.GetSize().cx - 1, m_pOwnerGel.GetSize().cy - 1);     // GetSize returns width and height, not highest pixel
         }
 
         // let the object do it

@@ -146,8 +146,8 @@ public class CBackground {
 
         int nTotalPiels = nRectWidth * nRectHeight;
 
-        CPoint ptTopLeft = m_rectBackground.TopLeft();
-        CPoint ptBottomRight = m_rectBackground.BottomRight();
+        CPoint ptTopLeft = m_rectBackground.TopLeft;
+        CPoint ptBottomRight = m_rectBackground.BottomRight;
 
         // To accommodate the "NOT" pixel convention the bottom right corner is pulled in by one pixel.
         ptBottomRight -= CPoint.pt(1, 1);

@@ -242,7 +242,7 @@ public class CColonyGel:CGelBase {
         SetBackgroundMode(backgroundSubtract.backgroundMethod); //1.3
         var rect2 = backgroundSubtract.manualBackgroundRect;
         // A background is always created; without a rectangle it is the 1x1 one at the origin.
-        CreateNewManBackground(CRect.r(rect2?? new CALTADEX.f.recti(0,0,1,1))); //1.4
+        CreateNewManBackground(CRect.r(rect2?? new CALTADEX.f.Recti(0,0,1,1))); //1.4
         SetModeNonSpotMargin(backgroundSubtract.nonSpotMargin); //1.5
     }
 }

@@ -1,8 +1,15 @@
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port;
 
 public struct CPoint : IEquatable<CPoint> {
    public int x;
    public int y;
+
+   public CPoint(int x, int y) {
+      this.x = x;
+      this.y = y;
+   }
+
+   public CPoint(CPoint p) : this(p.x, p.y) { }
 
    public static CPoint pt(int x, int y) => new CPoint { x = x, y = y };
 
@@ -56,10 +63,12 @@ public struct CRect : IEquatable<CRect> {
    public int right;
    public int bottom;
 
+   public static readonly CRect zero = new CRect();
+
    public int Width() => right - left;
    public int Height() => bottom - top;
    public static CRect r(int l, int t, int r, int b) => new CRect { left = l, right = r, top = t, bottom = b };
-   public static CRect r(CALTADEX.f.recti x) => new CRect { left = x.left, right = x.right, top = x.top, bottom = x.bottom };
+   public static CRect r(CALTADEX.f.Recti x) => new CRect { left = x.left, right = x.right, top = x.top, bottom = x.bottom };
    public static CRect r(CPoint pt, CSize sz) => new CRect { left = pt.x, top = pt.y, right = pt.x + sz.cx, bottom = pt.y + sz.cy };
    /// <summary>
    /// Corners are taken as given. If b lies above or left of a, Width() or Height() is negative
@@ -107,6 +116,19 @@ public struct CRect : IEquatable<CRect> {
       bottom -= b;
    }
 
+   public void DeflateRect(int x, int y) => InflateRect(-x, -y);
+
+   public void SetRect(int l, int t, int r, int b) {
+      left = l;
+      top = t;
+      right = r;
+      bottom = b;
+   }
+
+   public void SetRectEmpty() => SetRect(0, 0, 0, 0);
+
+   public CPoint CenterPoint() => CPoint.pt((left + right) / 2, (top + bottom) / 2);
+
    public void InflateRect(int x, int y) {
       left -= x;
       right += x;
@@ -115,14 +137,18 @@ public struct CRect : IEquatable<CRect> {
    }
 
    /// <summary>
-   /// Results are not clamped. Disjoint inputs (0,0,5,5) and (10,10,20,20) give left 10, right 5,
-   /// so Width() is -5.
+   /// Disjoint inputs (0,0,5,5) and (10,10,20,20) leave an empty (all zero) rectangle and return false.
    /// </summary>
-   public void IntersectRect(CRect a, CRect b) {
+   public bool IntersectRect(CRect a, CRect b) {
       left = Math.Max(a.left, b.left);
       right = Math.Min(a.right, b.right);
       top = Math.Max(a.top, b.top);
       bottom = Math.Min(a.bottom, b.bottom);
+      if (IsRectEmpty()) {
+         SetRectEmpty();
+         return false;
+      }
+      return true;
    }
 
    public void UnionRect(CRect a, CRect b) {
@@ -148,34 +174,36 @@ public struct CRect : IEquatable<CRect> {
    public bool IsRectNull() => left == 0 && right == 0 && top == 0 && bottom == 0;
 
    /// <summary>
-   /// True only when both sides are zero. A 0x5 rectangle is not empty, and a negative width is not
-   /// empty either.
+   /// True when the width or the height is zero or negative: a 0x5 rectangle is empty.
    /// </summary>
-   public bool IsRectEmpty() => Width() == 0 && Height() == 0;
-
-   public CPoint BottomRight() => CPoint.pt(right, bottom);
+   public bool IsRectEmpty() => Width() <= 0 || Height() <= 0;
 
    /// <summary>
-   /// cx and cy become the right and bottom coordinates themselves. They are not added to the
-   /// top-left.
+   /// Setting it moves the right and bottom edges only.
    /// </summary>
-   public void BottomRight(CSize pt) {
-      bottom = pt.cy;
-      right = pt.cx;
-   }
-
-   public CPoint TopLeft() => new CPoint { x = left, y = top };
-
-   public void TopLeft(CSize pt) {
-      top = pt.cy;
-      left = pt.cx;
+   public CPoint BottomRight {
+      get => CPoint.pt(right, bottom);
+      set {
+         bottom = value.y;
+         right = value.x;
+      }
    }
 
    /// <summary>
-   /// Right and bottom edges are inclusive: (10,10) lies in (0,0,10,10), although Width() of that
-   /// rectangle is 10.
+   /// Setting it moves the left and top edges only.
    /// </summary>
-   public bool PtInRect(CPoint pt) => pt.x >= left && pt.x <= right && pt.y >= top && pt.y <= bottom;
+   public CPoint TopLeft {
+      get => CPoint.pt(left, top);
+      set {
+         top = value.y;
+         left = value.x;
+      }
+   }
+
+   /// <summary>
+   /// Right and bottom edges are exclusive: (10,10) does not lie in (0,0,10,10).
+   /// </summary>
+   public bool PtInRect(CPoint pt) => pt.x >= left && pt.x < right && pt.y >= top && pt.y < bottom;
 
    public void OffsetRect(CPoint pt) {
       left += pt.x;

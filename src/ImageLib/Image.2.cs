@@ -10,7 +10,7 @@ namespace CALTADEX.ImageLib
 {
     public class ImageChunk
     {
-        internal ImageChunk(IPage page, CALTADEX.f.recti pos, object rawPixelBuffer, uint offset, uint pixelstride, uint rowstride)
+        internal ImageChunk(IPage page, CALTADEX.f.Recti pos, object rawPixelBuffer, uint offset, uint pixelstride, uint rowstride)
         {
             this.pos = pos;
             this.page = page;
@@ -33,7 +33,7 @@ namespace CALTADEX.ImageLib
                 this.pixel = realPixel;
             else throw new NotSupportedException("Unsupported pixel format"); // leaky abstraction
         }
-        public recti pos { get; }
+        public Recti pos { get; }
         public IPage page { get; }
         public object rawPixelBuffer { get; }
 
@@ -69,7 +69,7 @@ namespace CALTADEX.ImageLib
     public interface IImage
     {
         IPage[] page { get; }
-        System.Threading.Tasks.Task visit(IPage[] pages, CALTADEX.f.recti r, Action<int, ImageChunk> onchunnk);
+        System.Threading.Tasks.Task visit(IPage[] pages, CALTADEX.f.Recti r, Action<int, ImageChunk> onchunnk);
         CytivaHash.Verification cyverification { get; }
     }
 
@@ -90,7 +90,7 @@ namespace CALTADEX.ImageLib
         /// </summary>
         public IPage[] page { get { return image.SelectMany(x => x.page).ToArray(); } }
 
-        public async System.Threading.Tasks.Task visit(IPage[] pages, CALTADEX.f.recti r, Action<int, ImageChunk> onchunk)
+        public async System.Threading.Tasks.Task visit(IPage[] pages, CALTADEX.f.Recti r, Action<int, ImageChunk> onchunk)
         {
             int i = 0;
             foreach (var page in pages)
@@ -133,7 +133,7 @@ namespace CALTADEX.ImageLib
             return null;
         }
 
-        public async System.Threading.Tasks.Task<ImageChunk[]> seed(IPage[] pages, CALTADEX.f.recti r)
+        public async System.Threading.Tasks.Task<ImageChunk[]> seed(IPage[] pages, CALTADEX.f.Recti r)
         {
             uint top = (uint)r.top;
             uint btm = (uint)r.bottom;

@@ -1,4 +1,4 @@
-using static CALTADEX.ImageLib.Work;
+using CALTADEX.ImageLib.Work;
 
 
 namespace CALTADEX.JSONBody;

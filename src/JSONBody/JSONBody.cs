@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CALTADEX;
-using static CALTADEX.MimeTypes;
 using CALTADEX.ImageLib.Work;
 using CALTADEX.f;
 

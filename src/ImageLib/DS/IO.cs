@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using CALTADEX.ImageLib.Cytiva.CytivaHash;
+using static CALTADEX.ImageLib.Cytiva.CytivaHash;
+using Internal = CALTADEX.ImageLib;
 
 namespace CALTADEX.ImageLib.DS
 {
@@ -46,9 +47,9 @@ namespace CALTADEX.ImageLib.DS
         }));
 
         var verifications = pages.Select(x => x.cyverification).ToArray();
-        var verf = verifications.Any(x => x == Verification.Unverified || x == Verification.NotApplicable) ? Verification.NotApplicable
+        var verf = verifications.Any(x => x == Verification.None || x == Verification.NotApplicable) ? Verification.NotApplicable
             : verifications.All(x => x == Verification.Verified ) ? Verification.Verified
-            : Verification.Modified;
+            : Verification.NotVerified;
         
         return new Internal.Image("TIFF", dspath, [.. pages.Select(x => x.page[0])], verf);
         

@@ -18,7 +18,7 @@ namespace CALTADEX.ImageLib.FUJI
         [JsonIgnore]
         public object imagedata { get; }
 
-        public Task visit(IPage[] pages, recti r, System.Action<int, ImageChunk> onchunk)
+        public Task visit(IPage[] pages, Recti r, System.Action<int, ImageChunk> onchunk)
         {
             return Task.Run(new System.Action(() =>
             {

@@ -4,7 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
-using CALTADEX.ImageLib.Cytiva.CytivaHash;
+using static CALTADEX.ImageLib.Cytiva.CytivaHash;
+using Internal = CALTADEX.ImageLib;
 
 namespace CALTADEX.ImageLib.FUJI
 {

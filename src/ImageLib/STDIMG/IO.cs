@@ -3,7 +3,8 @@ using SixLabors.ImageSharp.PixelFormats;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using CALTADEX.ImageLib.Cytiva.CytivaHash;
+using static CALTADEX.ImageLib.Cytiva.CytivaHash;
+using Internal = CALTADEX.ImageLib;
 
 namespace CALTADEX.ImageLib.STDIMG
 {

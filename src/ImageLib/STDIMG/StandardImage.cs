@@ -33,7 +33,7 @@ namespace CALTADEX.ImageLib.STDIMG
         public CytivaHash.Verification cyverification { get; private set; }
 
 
-        public Task visit(IPage[] pages, recti r, System.Action<int, ImageChunk> onchunk)
+        public Task visit(IPage[] pages, Recti r, System.Action<int, ImageChunk> onchunk)
         {
             return Task.Run(new System.Action(() =>
             {

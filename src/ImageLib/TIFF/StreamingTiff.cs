@@ -23,7 +23,7 @@ namespace CALTADEX.ImageLib.TIFF
 
         readonly IByteConversion byteOrdering;
 
-        public async Task visit(IPage[] pages, recti r, System.Action<int, ImageChunk> onchunk)
+        public async Task visit(IPage[] pages, Recti r, System.Action<int, ImageChunk> onchunk)
         {
             // The file is reopened on every visit and stays open until all chunks are delivered.
             using (FileStream stream = File.OpenRead(path))

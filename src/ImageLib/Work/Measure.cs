@@ -125,20 +125,18 @@ public static class Measure
 			double intensity_x_y(int x, int y)
 				=> page.intensity(a_intensity_x_y(x, y));
 
+			var m = ImageSliceTransform.matrix(page.width, page.height, slice.xf);
+
 			// Measure slice
 			var pageResults = results[slicei];
 			//  "a_intensity_x_y" for "access intensity at x, y"
 			int a_intensity_x_y(int x, int y)
 			{
-				// This captures m, which is assigned just below. That is safe because the function
-				// is first called only after that assignment.
 				var p2 = System.Numerics.Vector2.Transform(new Vector2(x, y), m);
 				return page.isOob(p2) 
 					? 0
 					: pixel(page, (int)p2.X, (int)p2.Y);
 			}
-
-			var m = ImageSliceTransform.matrix(page.width, page.height, slice.xf);
 
 			// Background checks
 			if (shapes.Any(s => s.backgrounds == null && s.background == null) ||
