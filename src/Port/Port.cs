@@ -2,7 +2,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using System;
 using System.Collections.Generic;
-using CALTADEX.IO;
 
 namespace CALTADEX.Port
 {
@@ -323,15 +322,15 @@ namespace CALTADEX.Port
 		Func<int, int, double> getterCal;
 
 		/// <summary>
-		/// getter reads channel 0 grey values and getterCal reads calibrated intensities, both for
-		/// the given slice.
+		/// getter reads grey values as the slice's intensity selects them and getterCal reads
+		/// calibrated intensities, both for the given slice.
 		/// </summary>
 		public static CTiff AdaptTiff(CALTADEX.ImageLib.Image src, CALTADEX.ImageLib.Work.ImageSlice slice)
 			=> new() 
 			{
 				src = src,
 				pg = src.page[slice.page],
-				getter = CALTADEX.ImageServer.RealServer.greyGetter(src, slice, channel: 0),
+				getter = CALTADEX.ImageServer.RealServer.greyGetter(src, slice),
 				getterCal = CALTADEX.ImageServer.RealServer.intensityGetter(src, slice)
 			};
 
@@ -388,7 +387,7 @@ namespace CALTADEX.Port
 
 		public UInt32[] GetAveragedPixelValues(int b, CRect a) => GetSimplePixelValues(a);
 
-		public double GetAveragePixelValue(CPoint p, int v)
+		public double GetAveragePixelValue(CPoint p, int v = 0)
 		{
 			// Only v == 0 is supported; any other value throws.
 			if (v != 0) throw new NotSupportedException();
