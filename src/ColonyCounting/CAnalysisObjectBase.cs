@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 
 /// <summary>
 /// Base for a gel's analysis; subclasses supply the spot detector, and the Pre/Post hooks wrap

@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 
 /// <summary>
 /// Manual background: a user-marked rectangle whose mean calibrated value becomes every spot's

@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 
 /// <summary>
 /// Chooses between no, manual and modal background, and records the chosen mode on the gel so

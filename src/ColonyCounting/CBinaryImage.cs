@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 /// <summary>
 /// Chords give the area; the vector chain traces the outline from m_VectorStart using direction
 /// codes 0..7 clockwise from north.

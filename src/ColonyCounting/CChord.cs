@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 /// <summary>
 /// A run of pixels in one row starting at m_StartPoint; it covers x through x + length - 1.
 /// </summary>

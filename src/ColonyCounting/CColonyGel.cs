@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting;
+namespace CALTADEX.Port.ColonyCounting;
 
 public struct SensitivityGuess {
     public int MinEffectiveSensitivity { get; set; }

@@ -1,6 +1,4 @@
-using TL.TL;
-
-namespace CALTADEX.ColonyCounting {
+namespace CALTADEX.Port.ColonyCounting {
 
     /// <summary>
     /// Holds the image, its spots, and running totals of volume and area for selected spots.
