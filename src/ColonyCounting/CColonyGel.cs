@@ -227,7 +227,8 @@ public class CColonyGel:CGelBase {
         };
         return retVal;
     }
-    public void applySettings(CALTADEX.JSONBody.DetectColonyParamsBody detectParams, CALTADEX.JSONBody.ColonyBackground backgroundSubtract) { //1
+    public void applySettings(CALTADEX.JSONBody.DetectColonyParamsBody detectParams, CALTADEX.JSONBody.ColonyBackground backgroundSubtract = null) { //1
+        backgroundSubtract ??= new CALTADEX.JSONBody.ColonyBackground { backgroundMethod = SUBMODE_NO_SUBTRACT, nonSpotMargin = g_nModeNonSpotMarginDefault };
         CSpotDetectParams spotDetectParams = CSpotDetectParams.fromJSON(detectParams); //1.1
         SetSpotDetectParams(spotDetectParams);
 

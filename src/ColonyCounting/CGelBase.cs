@@ -39,7 +39,6 @@ namespace CALTADEX.Port.ColonyCounting {
         protected int m_YScale;       // Screen resolution, number of vertical pixels per inche
 
         private CTiff m_pTiff; // The gel's tiff
-        private CSpotDetectParams _spotDetectParams;
 
         // because looking up all the unmeasured spots is slow, we generate it once all the spots are
         // detected and fill it as needed when the user edits/modifies the spots
@@ -83,9 +82,9 @@ namespace CALTADEX.Port.ColonyCounting {
             return m_pTiff;
         }
 
-        public CSpotDetectParams GetSpotDetectParams() { return _spotDetectParams; }
+        public CSpotDetectParams GetSpotDetectParams() { return m_pSpotDetectParams; }
 
-        public virtual void SetSpotDetectParams(CSpotDetectParams pm) { _spotDetectParams = pm; }
+        public virtual void SetSpotDetectParams(CSpotDetectParams pm) { m_pSpotDetectParams = pm; }
 
         public List<CSpotBase> GetSpotsInGel() { return m_SpotsInGel; }
 

@@ -24,6 +24,16 @@ namespace CALTADEX.JSONBody
     public record DetectColonyParamsBody(int backgroundFactor, int minArea, int noiseFactor, int operatorSize, int sensitivity, int splitLevel, MeasureShape aoi);
     public record SpotChord(int x, int y, int w);
 
+    /// <summary>
+    /// Colony background subtraction: backgroundMethod is one of CGelBase's SUBMODE_ codes.
+    /// </summary>
+    public class ColonyBackground
+    {
+        public int backgroundMethod { get; set; }
+        public f.Recti? manualBackgroundRect { get; set; }
+        public int nonSpotMargin { get; set; }
+    }
+
     public record WriteImageBody(string path);
 
 }
