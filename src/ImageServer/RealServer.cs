@@ -161,11 +161,21 @@ namespace CALTADEX.ImageServer
             return new DetectedObject(x.m_BinaryImage.m_SpotChords.Select(c => new ScanLine { x = c.m_StartPoint.x, y = c.m_StartPoint.y, w = c.m_ChordLength }).ToList());
         }
 
+        // ValidateParams replaces each bad value, so the values that changed name the bad parameters;
+        // with none changed, the AOI left no room for the operator.
+        private static string badColonyParams(JSONBody.DetectColonyParamsBody asked, CALTADEX.Port.ColonyCounting.CSpotDetectParams valid)
+        {
+            var named = new[] { ("sensitivity", asked.sensitivity, valid.m_Sensitivity), ("backgroundFactor", asked.backgroundFactor, valid.m_BackgroundFactor),
+                                ("operatorSize", asked.operatorSize, valid.GetOperatorSize()), ("noiseFactor", asked.noiseFactor, valid.m_NoiseFactor) };
+            return "detectParams not valid: " + string.Join(", ", named.Where(n => n.Item2 != n.Item3).Select(n => n.Item1).DefaultIfEmpty("aoi"));
+        }
+
         public IEnumerable<object> detectColonies(JSONBody.DetectColonyBody det)
         {
             var gel = new CALTADEX.Port.ColonyCounting.CColonyGel(CALTADEX.Port.CTiff.AdaptTiff(image,det.slice));
             gel.applySettings(det.detectParams);
-            gel.DetectSpots();
+            if (gel.DetectSpots() != CALTADEX.Port.ColonyCounting.CAnalysisObject.OKAY)
+                throw new ArgumentException(badColonyParams(det.detectParams, gel.GetSpotDetectParams()));
             gel.m_pUnmeasuredGelMap.ApplyAOI(ShapeGeometry.rasterizeShape(det.detectParams.aoi));
             gel.MeasureSpots();
             return gel.GetSpotsInGel().Select(x => (CALTADEX.Port.ColonyCounting.CColonySpot)x).Select(chordsForSpot).ToArray();

@@ -461,20 +461,22 @@ namespace CALTADEX.Port.ColonyCounting
 
         /// <summary>
         /// Keeps only the mask pixels inside the shape and zeroes the rest. Shape coordinates are
-        /// taken relative to the shape's bounds, and indices outside the buffer are ignored.
+        /// gel coordinates, and points outside the map are ignored. A shape with no interior
+        /// (kind "none") leaves the map as it is.
         /// </summary>
         public void ApplyAOI(ShapeGeometry aoi)
         {
             byte[] newMap = new byte[m_pGelMap.Length];
+            bool bHasInterior = false;
 
             int w = m_MapRect.Width();
 
             aoi.iterateInterior((gx, gy) =>
             {
-                int xx = gx - aoi.bounds.left;
-                int yy = gy - aoi.bounds.top;
-                int idx = yy * w + xx;
-                if (idx < 0 || idx >= m_pGelMap.Length)
+                bHasInterior = true;
+                int xx = gx - m_MapRect.left;
+                int yy = gy - m_MapRect.top;
+                if (xx < 0 || xx >= w || yy < 0 || yy >= m_MapRect.Height())
                 {
                     return;
                 }
@@ -482,7 +484,10 @@ namespace CALTADEX.Port.ColonyCounting
                 newMap[yy * w + xx] = m_pGelMap[yy * w + xx];
             });
 
-            m_pGelMap = newMap;
+            if (bHasInterior)
+            {
+                m_pGelMap = newMap;
+            }
         }
     }
 }

@@ -61,7 +61,7 @@ public class CSpotDetectionObjectBase
 		int sumInsideBackground	= backgroundFactor * noiseSqrCount;
 		int sumOutsideBackground= backgroundFactor * sumsRowWidth;
 
-		CRect croppedAOI = pAreaOfInterest; 
+		CRect croppedAOI = CropAOI(pAreaOfInterest, imageWidth, imageHeight, opRadius);
 		if(croppedAOI.left >= croppedAOI.right || croppedAOI.top >= croppedAOI.bottom)
 			return (int)TLS_SpotDetectState.TLSDS_ERROR;
 
