@@ -50,7 +50,7 @@ namespace CALTADEX.ImageServer
             var memoryStream = new MemoryStream();
             var img = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Rgba32>(pixBuf.rgbapixels, pixBuf.w, pixBuf.h);
             img.Save(memoryStream, new PngEncoder());
-            return memoryStream.GetBuffer();
+            return memoryStream.ToArray();
         }
 
         private long[] histogramCounts(ImageSlice slice)
@@ -148,7 +148,7 @@ namespace CALTADEX.ImageServer
             var memoryStream = new MemoryStream();
             var img = SixLabors.ImageSharp.Image.LoadPixelData<SixLabors.ImageSharp.PixelFormats.Rgba32>(pixBuf.rgbapixels, pixBuf.w, pixBuf.h);
             img.Save(memoryStream, new PngEncoder());
-            return memoryStream.GetBuffer();
+            return memoryStream.ToArray();
         }
 
         public IEnumerable<object> detectObjects(JSONBody.DetectObjectBody det)
