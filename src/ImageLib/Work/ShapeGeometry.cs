@@ -6,7 +6,7 @@ namespace CALTADEX;
 /// <summary>
 /// The pixels of a measurement shape. The kinds and their points:
 /// "rect": two opposite corners; "polygon": the vertices, without repeating the first;
-/// "circle": the centre, then a point on the circumference; "mask": no points, the shape's mask of
+/// "circle": two opposite corners of the square around it; "mask": no points, the shape's mask of
 /// scan lines; "line" and "curve": the points the profile runs through (rasterized as lines);
 /// "none" and "grid": no pixels. A pixel is tested at its integer coordinates, so a right or
 /// bottom corner is exclusive, as in Recti.
@@ -45,7 +45,7 @@ public class ShapeGeometry
                     inside = (x, y) => Geometry.cn_PnPoly(x, y, s.points),
                 };
             case "circle":
-                int cx = (int)s.points[0].x, cy = (int)s.points[0].y, radius = (int)Math.Round(Vec2.distance(s.points[0], s.points[1]));
+                int radius = (int)Math.Abs(s.points[1].x - s.points[0].x) / 2, cx = (int)Math.Min(s.points[0].x, s.points[1].x) + radius, cy = (int)Math.Min(s.points[0].y, s.points[1].y) + radius;
                 return new ShapeGeometry
                 {
                     bounds = new Recti(cx - radius, cy - radius, 2 * radius + 1, 2 * radius + 1),
