@@ -198,7 +198,7 @@ namespace CALTADEX.ImageServer
                 var ext = parts.Any(f => f.ToLower().EndsWith(".gel")) ? ".gel" : ".tif";
                 pathp = ed.path + ext;
             }
-            else if (!pathp.ToLower().EndsWith(".gel") && !pathp.ToLower().EndsWith(".tif"))
+            else if (!pathp.ToLower().EndsWith(".gel") && !pathp.ToLower().EndsWith(".tif") && !pathp.ToLower().EndsWith(".tiff"))
             {
                 File.Move(pathp, pathp + ".backup");
                 pathp += ".tif";

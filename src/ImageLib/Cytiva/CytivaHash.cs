@@ -22,7 +22,7 @@ namespace CALTADEX.ImageLib.Cytiva
                 img.metadata.ContainsKey("65280") &&             // Equivalent to TIFF.Device.Attester
                 img.metadata.ContainsKey("65279"))               // Equivalent to TIFF.Device.AttesterOffset
             {
-                uint offset = (uint)img.metadata["65279"];
+                uint offset = ((uint[])img.metadata["65279"])[0];
                 using EmbeddedHashStream hashstream = new(File.OpenRead(srcPath), offset);
                 byte[] computed = hash(hashstream);
                 byte[] attester = (byte[])img.metadata["65280"];

@@ -10,10 +10,10 @@ public static class TiffTypeSize
 {
     public static int forType(TiffType t) => t switch
     {
-        TiffType.ascii or TiffType.@byte or TiffType.undefine => 1,
-        TiffType.word => 2,
-        TiffType.dword => 4,
-        TiffType.rational => 8,
+        TiffType.ascii or TiffType.@byte or TiffType.undefine or TiffType.signedbyte => 1,
+        TiffType.word or TiffType.signedshort => 2,
+        TiffType.dword or TiffType.signedlong or TiffType.ffloat => 4,
+        TiffType.rational or TiffType.signedrational or TiffType.fdouble => 8,
         _ => 0
     };
 }
@@ -28,7 +28,7 @@ public static class TiffPage
             width = (int)(Tag.find(tags, TagID.ImageWidth)?.intValue ?? 0),
             height = (int)(Tag.find(tags, TagID.ImageLength)?.intValue ?? 0),
             samplesPerPixel = (int)(Tag.find(tags, TagID.SamplesPerPixel)?.intValue ?? 1),
-            bitsPerSample = (int)(bitsPerSampleTag.wordArrayValue == null ? bitsPerSampleTag.intValue : bitsPerSampleTag.wordArrayValue[0])
+            bitsPerSample = (int)(bitsPerSampleTag == null ? 1 : bitsPerSampleTag.wordArrayValue == null ? bitsPerSampleTag.intValue : bitsPerSampleTag.wordArrayValue[0])
         };
 
         var resUnit = Tag.find(tags, TagID.ResolutionUnit);
@@ -61,7 +61,7 @@ public static class TiffPage
             }
             else
             {
-                page.metadata.Add(tag.id.ToString(), tag.value);
+                page.metadata.TryAdd(tag.id.ToString(), tag.value);
             }
         }
 

@@ -32,7 +32,7 @@ public class MolecularDynamicsCal : ICalibration
     {
         // With sqroot, level 100 at scale 0.5 gives 100*100*0.5 = 5000 counts. Without it, the
         // same level gives 50.
-        return i * (sqroot?i:1) * scale;
+        return (double)i * (sqroot?i:1) * scale;
     }
 }
 

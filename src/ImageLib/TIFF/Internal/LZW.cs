@@ -331,7 +331,7 @@ namespace CALTADEX.ImageLib.TIFF.Internal
 
             //we silently increment the number of significant bits that each code is as soon as we are about to run out of
             //unique codes with the current number of bits.
-            if(nextCode >= codeMask)
+            if(nextCode >= codeMask && codeLength < 12)
             {
                 SetCodeLength(codeLength + 1);
             }
