@@ -260,6 +260,10 @@ namespace CALTADEX.Port
 		/// as far as I can find, though the operation can be done in C#
 		/// </summary>
 		public static double hypot(double x, double y) => System.Math.Sqrt(x * x + y * y);
+		/// <summary>C++'s std::max, std::min and abs, for any number type</summary>
+		public static T Max<T>(T a, T b) where T : System.Numerics.INumber<T> => T.Max(a, b);
+		public static T Min<T>(T a, T b) where T : System.Numerics.INumber<T> => T.Min(a, b);
+		public static T Abs<T>(T a) where T : System.Numerics.INumber<T> => T.Abs(a);
 	}
 
 	/// <summary>

@@ -110,7 +110,7 @@ namespace CALTADEX.Port.D
 
 
         public bool AreLanesDarker(){
-            if(m_GapDetector.GetInversion()==eRegionContent.DARKER)
+            if(m_GapDetector.GetInversion()==eGapType.GAPS_DARKER)
                 return false; // gel is dark, so lanes are brighter, so return false
             return true;
         }

@@ -1,4 +1,3 @@
-using HARLEQUIN;
 
 namespace CALTADEX.Port.D
 {
@@ -360,6 +359,8 @@ namespace CALTADEX.Port.D
             {
                 int no_of_pixels = 0;
                 int no_of_diff_edges = 0;
+                for (int i = 0; i < no_of_linked_edges; i++)
+                    bLinksOnLine[i] = false;
                 for (int j = -step; j <= step; j++)
                     for (int x = gelRect.left; x <= gelRect.right; x++)
                     {

@@ -913,7 +913,7 @@ namespace CALTADEX.Port.D
                     var lighter_content = m_BandArray[j].GetContent(m_AOI, pTiff);
                     switch (lighter_content)
                     {
-                        case eRegionContent.NOTHING:
+                        case eRegionContent.EMPTY:
                             m_BandArray.RemoveAt(j);
                             break;
                         default:

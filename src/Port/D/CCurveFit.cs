@@ -1869,7 +1869,7 @@ namespace CALTADEX.Port.D
          */
 
         public bool GetOutputPrediction(double dInputValue,
-                            out double pdOutputValue, bool bMsgs)
+                            out double pdOutputValue, bool bMsgs = false)
         {
             // When there is no valid fit, or the type cannot predict, the output is the input
             // value itself and the method returns false.

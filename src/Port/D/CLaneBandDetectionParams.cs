@@ -1,5 +1,3 @@
-using tl;
-using CALTADEX.Port.Properties;
 using System;
 using System.Runtime.CompilerServices;
 

@@ -1,11 +1,11 @@
 namespace CALTADEX.Port.D
 {
     /// <summary>
-    /// 車線偵測設定
+    /// Settings of automatic lane detection in a gel image.
     /// </summary>
-    /// <param name="percentageWidth">vp 頂點左右距離佔原圖百分比</param>
-    /// <param name="laneType">車道類型</param>
-    /// <param name="laneMethod">同時偵測方式</param>
+    /// <param name="percentageWidth">lane width as a percentage of the lane pitch (the distance between lane centres)</param>
+    /// <param name="laneType">lane shape: bent lanes may curve (LT_NORMAL), or are kept straight or vertical</param>
+    /// <param name="laneMethod">which detector runs: edge/band clusters (LM_METHOD1), gaps between lanes (LM_METHOD2), or both with the better result kept</param>
     public record CLaneDetectionPreferences(
         int percentageWidth = 90,
         eAutoLaneType laneType = eAutoLaneType.LT_NORMAL,

@@ -830,7 +830,7 @@ namespace CALTADEX.Port.D
 
                         // Use the image to create a CEdgeTransitionTransform
                         pEdgeCurves.SetInputs(pCurves.GetTiff(), AOI, sobelEdge.GetEdgeData());
-                        pEdgeCurves.CalcCurves((int)CSpreadTransform.eNormType.NORM_AULT);
+                        pEdgeCurves.CalcCurves();
 
                         // Create storage for the output of the Edge Transforms ...
                         pNewEdgePositions = new CFloatMatrix(NoOfLanes, pEdgeCurves.GetNoOfCurves());
@@ -1500,7 +1500,7 @@ namespace CALTADEX.Port.D
                         {
                             // Once any gap peaks have been classified, only classified peaks
                             // count.
-                            if ((bUsets_gaps == false) || (pCurves.GetPeakClass(curve, ii) > CEdgeTransitionTransform.ePkClass.PK_NONE))
+                            if ((bUsets_gaps == false) || (pCurves.GetPeakClass(curve, ii) > CEdgeTransitionTransform.ePkClass.PK_UNKNOWN))
                             {
                                 tmp_P.Add(ii);
                             }
@@ -1634,7 +1634,7 @@ namespace CALTADEX.Port.D
                     dim = 3;
                     break;
                 default:
-                    if (LaneType == eAutoLaneType.LANETYPE_CVRS_DETECT)
+                    if (LaneType == eAutoLaneType.LT_NORMAL)
                     {
                         curve.FitN(3, out double maxCubicDev);
                         curve.FitN(2, out double maxLinearDev);

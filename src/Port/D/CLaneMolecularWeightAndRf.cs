@@ -22,7 +22,7 @@ namespace CALTADEX.Port.D
         public List<RfLineValue> m_RfLineValues = new List<RfLineValue>();
         public CChannelLane m_pChannel;
         public bool m_bIsStandard;
-        public CCurveFit m_MWCurve;
+        public CCurveFit m_MWCurve = new CCurveFit();
         public const int m_nMaxPrecision = 6; //used to make sure we don't go overboard with MW precision
         public const int m_nLimitedPrecision = 2;
         public const int m_nSigFigures = 4; //used to make sure we don't overly crowd screen precision

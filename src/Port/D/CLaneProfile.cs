@@ -440,7 +440,7 @@ namespace CALTADEX.Port.D
 
             long nHeight = GetLaneHeight();
             // Components are sorted by center so they line up with bands in array order.
-            m_pFittedCurve.SortComponents((int)FittingComponentSortOptions.CENTER_SORT);
+            m_pFittedCurve.SortComponents((int)CFittedCurve.eSortCriteria.SC_MEAN_VALUE);
 
             CLaneBandDetection pLaneBandDetect = m_pChannelLane.GetBandDetector();
             CTypedPtrArray<Band> pBands = m_pChannelLane.GetBandArray();

@@ -1,4 +1,3 @@
-using SixLabors.ImageSharp;
 using System;
 
 namespace CALTADEX.Port.D {

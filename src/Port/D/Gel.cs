@@ -1304,7 +1304,7 @@ namespace CALTADEX.Port.D
         public void CalculateRfs(int tier_number = -1)
         {
             CRfLine temp;
-            CRfInfo rf_info;
+            CLaneMolecularWeightAndRf rf_info;
             bool rf_calculated_lanes = false;
 
             int tiers_count = tier_splitters.GetSize() + 1;

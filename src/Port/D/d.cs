@@ -2,7 +2,6 @@
 
 using CALTADEX.ImageLib;
 using CALTADEX.f;
-using CALTADEX.ImageLib.Utilities;
 
 namespace CALTADEX.Port.D
 {
@@ -35,6 +34,22 @@ namespace CALTADEX.Port.D
         /// Value 4 is set explicitly, leaving 2 and 3 unused.
         /// </summary>
         NO_DETECTION = 4,
+    }
+
+    /// <summary>
+    /// Direction from one edge-chain point to the next; BAAAD when it cannot be told.
+    /// </summary>
+    public enum eEdgeDir
+    {
+        BAAAD, NORTH, NORTH_EAST, EAST, SOUTH_EAST, SOUTH, SOUTH_WEST, WEST, NORTH_WEST
+    }
+
+    internal static class CConstants
+    {
+        /// <summary>
+        /// Codes of a lane's peaks array: a band's peak row is 2 and each of its edges is 3.
+        /// </summary>
+        public enum PeakType { PEAK_PEAK = 2, PEAK_EDGE = 3 }
     }
 
     public enum eAutoLaneMethod

@@ -1,6 +1,4 @@
 using System;
-using ralrivel;
-using Lane = CALTADEX.Port.Ab.CLane;
 
 namespace CALTADEX.Port.D
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 
 namespace CALTADEX.Port.D
 {
@@ -75,7 +74,7 @@ namespace CALTADEX.Port.D
         /// The edited flag is only overwritten when the point really moves, so setting the same
         /// point keeps any earlier edited state.
         /// </summary>
-        public void SetCoord(CPoint point, bool edited, bool bSetLastPos)
+        public void SetCoord(CPoint point, bool edited = false, bool bSetLastPos = true)
         {
             if (bSetLastPos)
             {
