@@ -9,7 +9,7 @@ using Internal = CALTADEX.ImageLib;
 
 namespace CALTADEX.ImageLib.FUJI
 {
-    public class FujiHeader
+    public class FujiHeader : IPage
     {
         //common metadata
         public string header { get; set; }
@@ -35,6 +35,7 @@ namespace CALTADEX.ImageLib.FUJI
         public uint bitsPerSample { get; set; }
         public uint width { get; set; }
         public uint height { get; set; }
+        public uint samplesPerPixel => 1;
 
         public ICalibration calibration { get; set; }
         public double mmscalex { get => resolutionX / 1000.0; }
@@ -74,6 +75,7 @@ namespace CALTADEX.ImageLib.FUJI
                 return d;
             }
         }
+        IDictionary<string, object> IPage.metadata => metadata;
         public Func<int, int, double> getpixel { get; set; }
         public double pixel(int x, int y, int a)
         {
