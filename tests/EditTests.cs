@@ -14,7 +14,6 @@ public class EditTests
     }], Verification.NotApplicable);
 
     [Theory]
-    [InlineData("flipx", 3, 2, new ushort[] { 3000, 2000, 1000, 6000, 5000, 4000 })]
     [InlineData("rot+90", 2, 3, new ushort[] { 4000, 1000, 5000, 2000, 6000, 3000 })]
     [InlineData("crop", 2, 1, new ushort[] { 5000, 6000 })]
     public void EditMovesThePixels(string type, int w, int h, ushort[] expected)

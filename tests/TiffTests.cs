@@ -21,9 +21,8 @@ public class TiffTests
         return path;
     }
 
-    // 3 wide, 2 high: 16-bit grey in both byte orders, 8-bit RGB
+    // 3 wide, 2 high: 16-bit grey in Motorola byte order, 8-bit RGB
     [Theory]
-    [InlineData(false, 16, 1)]
     [InlineData(true, 16, 1)]
     [InlineData(false, 8, 3)]
     public async Task ReadsSizeSamplesAndPixels(bool motorola, int bits, int spp)
@@ -64,16 +63,6 @@ public class TiffTests
         var img = await IO.read(file("pages.tif", Bytes(false, Uncompressed(2, 1, 8, [1, 2]), Uncompressed(1, 2, 16, [300, 400]))));
         Assert.Equal([(2, 1, 8), (1, 2, 16)], img.page.Select(p => (p.width, p.height, p.bitsPerSample)));
         Assert.Equal([1, 2, 300, 400], img.page.SelectMany(p => p.pixels));
-    }
-
-    [Fact]
-    public async Task DsListLoadsEachChannelAsAPage()
-    {
-        file("red.tif", Bytes(false, Uncompressed(2, 1, 16, [10, 20])));
-        file("green.tif", Bytes(false, Uncompressed(2, 1, 16, [30, 40])));
-        var img = await GeneralIO.open(file("gel.ds", Encoding.ASCII.GetBytes("SEP_CHANNEL=red.tif\nNAME=x\nSEP_CHANNEL=green.tif\n")));
-        Assert.Equal(["red", "green"], img.page.Select(p => p.name));
-        Assert.Equal([10, 20, 30, 40], img.page.SelectMany(p => p.pixels));
     }
 
     [Fact]

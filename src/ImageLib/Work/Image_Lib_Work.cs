@@ -368,22 +368,22 @@ namespace CALTADEX.ImageLib.Work
                 y = 0,
                 w = 0
             };
-            for (int i = 0; i < mask.Length; i++)
+            for (int i = 0; i <= mask.Length; i++)     // one past the last pixel ends the last run
             {
-                if (pixelIsON(mask, i))
+                if (i < mask.Length && pixelIsON(mask, i))
                 {
-                    if (currentLine.x < 0)
-                    {
-                        currentLine.x = i;
-                        currentLine.y = i / roi.w;
-                    }
-
-                    if (i > 0 && (i % roi.w) == 0)
+                    if (currentLine.x >= 0 && (i % roi.w) == 0)
                     {   // We've hit the end of the line
                         currentLine.w = i - currentLine.x;
                         currentLine.x %= roi.w;         // Correct the x-coord back to a y-local value
                         slines.Add(currentLine);
                         currentLine.x = -1;
+                    }
+
+                    if (currentLine.x < 0)
+                    {
+                        currentLine.x = i;
+                        currentLine.y = i / roi.w;
                     }
                 }
                 else
