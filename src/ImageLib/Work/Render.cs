@@ -1,5 +1,5 @@
-using System.Numerics;
 using CALTADEX.f;
+using CALTADEX.ImageServer;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -18,7 +18,7 @@ public static class Render
     {
         int w = (int)outWidth, h = Math.Max(1, (int)Math.Round((double)src.h * outWidth / src.w));
         var saturation = saturationColor == null ? (Rgba32?)null : Color.Parse(saturationColor).ToPixel<Rgba32>();
-        var layers = slices.Select(s => (slice: s, grey: greyOf(image, s), top: image.page[s.page].greyUpperBound)).ToArray();
+        var layers = slices.Select(s => (slice: s, grey: RealServer.greyGetter(image, s, -1), top: image.page[s.page].greyUpperBound)).ToArray();
         var buf = new byte[w * h * 4];
         for (int oy = 0; oy < h; oy++)
             for (int ox = 0; ox < w; ox++)
@@ -50,7 +50,7 @@ public static class Render
     public static PixelBuf renderLineCutout(Image image, ImageSlice slice, Vec2i[] points, uint width)
     {
         var line = Spline.rasterizeLine(points).points;
-        var grey = greyOf(image, slice);
+        var grey = RealServer.greyGetter(image, slice, -1);
         int w = (int)width, h = line.Length;
         var buf = new byte[w * h * 4];
         for (int y = 0; y < h; y++)
@@ -66,21 +66,6 @@ public static class Render
             }
         }
         return new PixelBuf(w, h, buf);
-    }
-
-    /// <summary>
-    /// The slice's grey at a view position, or -1 outside its page.
-    /// </summary>
-    private static Func<int, int, int> greyOf(Image image, ImageSlice slice)
-    {
-        var page = image.page[slice.page];
-        var interp = PixelInterp.pixelInterpNamed(slice.intensity, page.greyUpperBound);
-        var m = ImageSliceTransform.matrix(page.width, page.height, slice.xf);
-        return (x, y) =>
-        {
-            var p = Vector2.Transform(new Vector2(x, y), m);
-            return page.isOob(p) ? -1 : interp(page, (int)p.X, (int)p.Y);
-        };
     }
 
     private static RGB shade(ImageSlice slice, int grey)
