@@ -65,7 +65,7 @@ public class CBackground {
         int nTotalPiels = nRectWidth * nRectHeight;
 
         CPoint ptTopLeft = CPoint.pt(m_rectBackground.left, m_rectBackground.top);
-        CPoint ptBottomRight = CPoint.pt(m_rectBackground.right, m_rectBackground.bottom);
+        CPoint ptBottomRight = CPoint.pt(m_rectBackground.right - 1, m_rectBackground.bottom - 1);
 
         // get the imaging object
         CTiff pTiff = pGel.GetTiff();
@@ -90,16 +90,17 @@ public class CBackground {
                     // binary image chord start point is pt in rectangle
                     foreach (CChord chord in pSpot.m_BinaryImage.m_SpotChords) {
                         // spot chord start point is NOT pt past the end of the pixels (note excluding right and bottom)
-                        if (chord.m_StartPoint.y > m_rectBackground.top && chord.m_StartPoint.y <= m_rectBackground.bottom) {
+                        if (chord.m_StartPoint.y >= m_rectBackground.top && chord.m_StartPoint.y < m_rectBackground.bottom) {
                             int nSharedChordStartX = Math.Max(chord.m_StartPoint.x, m_rectBackground.left);
-                            int nSharedChordEndX = Math.Min(chord.m_StartPoint.x + chord.m_ChordLength - 1, m_rectBackground.right);
+                            int nSharedChordEndX = Math.Min(chord.m_StartPoint.x + chord.m_ChordLength - 1, m_rectBackground.right - 1);
 
                             // m_rectBackground.TopLeft() is pt inside rect, m_rectBackground.BottomRight() is NOT pt inside rect
                             // m_rectBackground.top and m_rectBackground.left are pt inside rect
                             int nInsideWidth = nSharedChordEndX - nSharedChordStartX + 1;
-                            // This index adds the row offset without multiplying by the rectangle
-                            // width, unlike the matching index in CBackgroundSubtractionObject.
-                            int nPixelArrayPosition = chord.m_StartPoint.y - m_rectBackground.top + nSharedChordStartX - m_rectBackground.left;
+                            // GetSimplePixelValues reads Width() + 1 columns a row, so the row
+                            // offset is multiplied by that, like the matching index in
+                            // CBackgroundSubtractionObject.
+                            int nPixelArrayPosition = (chord.m_StartPoint.y - m_rectBackground.top) * (nRectWidth + 1) + nSharedChordStartX - m_rectBackground.left;
 
                             for (int i = nPixelArrayPosition; i < nPixelArrayPosition + nInsideWidth; i++) {
                                 uint nPixel = pPixelArray[i];
