@@ -167,6 +167,10 @@ public static class CBackgroundSubtractionObject {
         // them.
         for (; nValueHistLow < nPixels; nValueHistLow++)
             if (hPixelArray[nValueHistLow] > 0) break;
+        if (nValueHistLow >= nPixels) {
+            pModalCalVal = 0;
+            return true;
+        }
         int nValueHistHigh;
         for (nValueHistHigh = nPixels - 1; nValueHistHigh > 0; nValueHistHigh--)
             if (hPixelArray[nValueHistHigh] > 0) break;
