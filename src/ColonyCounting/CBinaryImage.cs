@@ -88,6 +88,13 @@ public class CBinaryImage {
         public void RecomputeBoundingRectangle() {
             CRect newBoundingRect = GetBoundingRectangle();
 
+            // Not yet computed: let the first chord set top and left.
+            if (m_SpotChords.Count > 0 && newBoundingRect.left == -1 && newBoundingRect.top == -1 &&
+                newBoundingRect.right == -1 && newBoundingRect.bottom == -1) {
+                newBoundingRect.top = int.MaxValue;
+                newBoundingRect.left = int.MaxValue;
+            }
+
             foreach (CChord curChord in m_SpotChords) {
                 // top case
                 if (curChord.m_StartPoint.y < newBoundingRect.top)
