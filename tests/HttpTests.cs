@@ -235,6 +235,11 @@ public class HttpTests(Server server)
         var edited = await server.Post("edit", new { type = "flipx" });
         Assert.Equal(10, edited.GetProperty("image").GetProperty("page")[0].GetProperty("width").GetInt32());
         Assert.Equal(9.0, (await server.Post("intensity", new { slice = new[] { slice() }, x = 0, y = 0 }))[0].GetDouble());
+
+        // a row of more than 65535 samples
+        await server.Load(tiff("wide.tif", 65537, 2, (x, y) => y == 1 && x == 65536 ? 7 : 0));
+        await server.Post("edit", new { type = "flipy" });
+        Assert.Equal(7.0, (await server.Post("intensity", new { slice = new[] { slice() }, x = 65536, y = 0 }))[0].GetDouble());
     }
 
     // light background, dark lanes of 170 over the whole height, each with four dark bands of 60

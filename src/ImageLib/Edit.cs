@@ -56,9 +56,9 @@ public static class Edit
         var spp = p.samplesPerPixel;
 
         var a = (ushort[])p.pixels;
-        for (ushort y = 0; y < p.height; ++y)
-            for (ushort x = 0; x < w2; ++x)
-                for (ushort i = 0; i < p.samplesPerPixel; ++i)
+        for (int y = 0; y < p.height; ++y)
+            for (int x = 0; x < w2; ++x)
+                for (int i = 0; i < p.samplesPerPixel; ++i)
                 {
                     var x2 = w - x - 1;
                     ref var r = ref a[y * w * spp + x2 * spp + i];
@@ -77,10 +77,10 @@ public static class Edit
         var spp = p.samplesPerPixel;
 
         var a = (ushort[])p.pixels;
-        for (ushort y = 0; y < h2; ++y)
+        for (int y = 0; y < h2; ++y)
         {
             var y2 = h - y - 1;
-            for (ushort xi = 0; xi < w * spp; ++xi)
+            for (int xi = 0; xi < w * spp; ++xi)
             {
                 ref var bot = ref a[y2 * w * spp + xi];
                 ref var top = ref a[y * w * spp + xi];
@@ -100,9 +100,9 @@ public static class Edit
         var w = p.width;
         var src = (ushort[])p.pixels;
         var dst = new ushort[r.w * r.h * spp];
-        for (ushort y = 0; y < r.h; ++y)
-            for (ushort x = 0; x < r.w; ++x)
-                for (ushort i = 0; i < spp; ++i)
+        for (int y = 0; y < r.h; ++y)
+            for (int x = 0; x < r.w; ++x)
+                for (int i = 0; i < spp; ++i)
                     dst[y * r.w * spp + x * spp + i] = src[(y + r.y) * w * spp + x * spp + r.x * spp + i];
         p.width = r.w;
         p.height = r.h;
@@ -116,12 +116,12 @@ public static class Edit
         var dst = new ushort[p.width * p.height * spp];
         var sh = p.width;
         var dh = p.height;
-        for (ushort y = 0; y < dh; ++y)
-            for (ushort x = 0; x < sh; ++x)
+        for (int y = 0; y < dh; ++y)
+            for (int x = 0; x < sh; ++x)
             {
                 var dx = sh - x - 1;
                 var dy = y;
-                for (ushort i = 0; i < spp; ++i)
+                for (int i = 0; i < spp; ++i)
                     dst[dx * dh * spp + dy * spp + i] = src[y * sh * spp + x * spp + i];
             }
         p.width = dh;
@@ -136,12 +136,12 @@ public static class Edit
         var dst = new ushort[p.width * p.height * spp];
         var sh = p.width;
         var dh = p.height;
-        for (ushort y = 0; y < dh; ++y)
-            for (ushort x = 0; x < sh; ++x)
+        for (int y = 0; y < dh; ++y)
+            for (int x = 0; x < sh; ++x)
             {
                 var dx = x;
                 var dy = dh - y - 1;
-                for (ushort i = 0; i < spp; ++i)
+                for (int i = 0; i < spp; ++i)
                     dst[dx * dh * spp + dy * spp + i] = src[y * sh * spp + x * spp + i];
             }
         p.width = dh;
@@ -222,7 +222,7 @@ public static class Edit
                 var y0 = Y >> _GONIO_BITSHIFT;
                 if (x0 >= 0 && x0 < widthOrig - 1 && y0 >= 0 && y0 < heightOrig - 1)
                 {
-                    for (ushort t = 0; t < page.samplesPerPixel; t++)
+                    for (int t = 0; t < page.samplesPerPixel; t++)
                     {
                         long temp;
                         temp = 1l * r1 * r2 * GetPixelValueAtOffsetS(x0, y0, t);
@@ -234,12 +234,12 @@ public static class Edit
                 }
                 else if (x0 < -1 && y0 < -1 && x0 >= widthOrig && y0 >= heightOrig)
                 {
-                    for (ushort t = 0; t < page.samplesPerPixel; t++)
+                    for (int t = 0; t < page.samplesPerPixel; t++)
                         SetPixelValueIndex(ii3 * page.samplesPerPixel + t, (ushort)nBackground);
                 }
                 else
                 {
-                    for (ushort t = 0; t < page.samplesPerPixel; t++)
+                    for (int t = 0; t < page.samplesPerPixel; t++)
                     {
                         var xmsk = x0 >= 0 && x0 < widthOrig;
                         var ymsk = y0 >= 0 && y0 < heightOrig;
