@@ -224,10 +224,10 @@ namespace CALTADEX.ImageLib.FUJI
                     nread += tread;
                 }
 
-                calibration = fujiCalibration(hdr, buffer.Min(), buffer.Max());
+                calibration = fujiCalibration(hdr, pixels.Min(), pixels.Max());
                 hdr.calibration = calibration;
                 hdr.maxValue = hdr.calibration.max;
-                hdr.getpixel = (x,y) => hdr.calibration.lookup(buffer[y * hdr.width + x]);
+                hdr.getpixel = (x,y) => hdr.calibration.lookup(pixels[y * hdr.width + x]);
                 var fimg2 = new Internal.Page() {
                     bitsPerSample = 8,
                     calibration = calibration,
