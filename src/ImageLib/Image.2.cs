@@ -95,9 +95,9 @@ namespace CALTADEX.ImageLib
             int i = 0;
             foreach (var page in pages)
             {
-                // Each page is served by the first sub-image whose first page is that same object;
+                // Each page is served by the first sub-image whose pages include that same object;
                 // a page that matches none makes First throw.
-                await image.First(x => x.page[0] == page).visit(new[] { page }, r, (_, c) => onchunk(i, c));
+                await image.First(x => x.page.Any(q => q == page)).visit(new[] { page }, r, (_, c) => onchunk(i, c));
                 ++i;
             }
         }
