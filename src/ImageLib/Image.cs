@@ -106,12 +106,12 @@ public sealed class Page
     public double intensity(int x, int y, int c)
     {
         var pixelg = grey(x, y, c);
-        return pixelg >= 0 ? calibration.lookup(pixelg) : double.NaN;
+        return pixelg >= 0 ? (calibration == null ? pixelg : calibration.lookup(pixelg)) : double.NaN;
     }
 
     public double intensity(int pixelg)
     {
-        return pixelg >= 0 ? calibration.lookup(pixelg) : double.NaN;
+        return pixelg >= 0 ? (calibration == null ? pixelg : calibration.lookup(pixelg)) : double.NaN;
     }
 
     internal bool isOob(System.Numerics.Vector2 p)
