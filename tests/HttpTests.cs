@@ -188,6 +188,10 @@ public class HttpTests(Server server)
         await server.Load(tiff("objects.tif", 12, 8, (x, y) => (x <= 2 && y is >= 1 and <= 2) || (x >= 9 && y >= 5) ? 200 : 10));
         var found = await server.Post("detectobjects", new { slice = slice(), aoi = new { x = 0, y = 0, w = 12, h = 8 }, minArea = 2, threshold = 100.0 });
         Assert.Equal([6, 9], found.EnumerateArray().Select(o => o.GetProperty("body").EnumerateArray().Sum(l => l.GetProperty("w").GetInt32())).Order());
+
+        // pixels that touch only at a corner are separate objects, on either side
+        await server.Load(tiff("corners.tif", 5, 2, (x, y) => (x, y) is (1, 0) or (0, 1) or (3, 0) or (4, 1) ? 200 : 10));
+        Assert.Equal(4, (await server.Post("detectobjects", new { slice = slice(), aoi = new { x = 0, y = 0, w = 5, h = 2 }, minArea = 1, threshold = 100.0 })).GetArrayLength());
     }
 
     // 200x200, background 20, six round spots of 200 (radius 8)

@@ -20,7 +20,7 @@ namespace CALTADEX.ImageLib.Work
         public readonly bool overlaps(ScanLine s)
         {
             // Compares columns only; row y is never checked.
-            if (s.x + s.w < x) return false;
+            if (s.x + s.w <= x) return false;
             if (s.x >= x + w) return false;
             return true;
          }
