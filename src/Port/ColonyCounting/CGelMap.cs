@@ -177,8 +177,9 @@ namespace CALTADEX.Port.ColonyCounting
             int PixelXoffset = Radius;
             int RowLength = Diameter;
             CPoint NewPoint = CPoint.pt(Point.x - PixelXoffset, Point.y);
-            ValidateCoords(ref NewPoint, ref RowLength);
-            SetPixelValues(NewPoint, RowLength, (byte)CGelMap.SPOT_PIXEL);
+            int ClippedLength = RowLength;
+            ValidateCoords(ref NewPoint, ref ClippedLength);
+            SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
 
             for (int h = 1; h <= Radius; h++)
             {
@@ -209,15 +210,22 @@ namespace CALTADEX.Port.ColonyCounting
                 } while (CheckForBetter);
 
                 NewPoint = CPoint.pt(Point.x - PixelXoffset, Point.y - h);
-                ValidateCoords(ref NewPoint, ref RowLength);
-                SetPixelValues(NewPoint, RowLength, (byte)CGelMap.SPOT_PIXEL);
+                ClippedLength = RowLength;
+                if ((NewPoint.y >= 0) && (NewPoint.y < m_MapRect.Height()))
+                {
+                    ValidateCoords(ref NewPoint, ref ClippedLength);
+                    SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
+                }
 
-                // The row below reuses the clipped start point and length of the row above,
-                // keeping the disc symmetric when it is cut off at the left edge.
-                NewPoint.y = Point.y + h;
-
-                ValidateCoords(ref NewPoint, ref RowLength);
-                SetPixelValues(NewPoint, RowLength, (byte)CGelMap.SPOT_PIXEL);
+                // The row below uses the same start point and length as the row above, clipped
+                // on its own, keeping the disc symmetric when it is cut off at the left edge.
+                NewPoint = CPoint.pt(Point.x - PixelXoffset, Point.y + h);
+                ClippedLength = RowLength;
+                if ((NewPoint.y >= 0) && (NewPoint.y < m_MapRect.Height()))
+                {
+                    ValidateCoords(ref NewPoint, ref ClippedLength);
+                    SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
+                }
             }
         }
 
@@ -252,14 +260,14 @@ namespace CALTADEX.Port.ColonyCounting
                 AOICenter.y = AOIheight / 2;
             }
 
-            // Moves the centre into map coordinates. It is only shifted when the map starts right
-            // of or below the AOI.
-            if (m_MapRect.left > AOI.left)
+            // Moves the centre into map coordinates. It is shifted whenever the map and the AOI
+            // start at different positions.
+            if (m_MapRect.left != AOI.left)
             {
                 AOICenter.x -= m_MapRect.left - AOI.left;
             }
 
-            if (m_MapRect.top > AOI.top)
+            if (m_MapRect.top != AOI.top)
             {
                 AOICenter.y -= m_MapRect.top - AOI.top;
             }
