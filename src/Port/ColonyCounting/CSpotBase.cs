@@ -223,7 +223,7 @@ public class CSpotBase
 
 		// Widens the rectangle by one pixel so the projection arrays are large enough for every
 		// chord column.
-		rect.InflateRect(0, 0, 0, nHorizontalAdjust);
+		rect.InflateRect(0, 0, nHorizontalAdjust, 0);
 
 		int width	= rect.Width();
 		int height	= rect.Height();
