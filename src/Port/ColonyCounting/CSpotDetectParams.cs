@@ -290,7 +290,7 @@ namespace CALTADEX.Port.ColonyCounting
 
 
             // NOISE FACTOR
-            int LimitForNoise = ((OperatorSize + 1) / 2);
+            int LimitForNoise = ((GetOperatorSize() + 1) / 2);
             if (LimitForNoise % 2 == 0)
                 LimitForNoise--;
 
