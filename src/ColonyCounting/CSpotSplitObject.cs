@@ -106,7 +106,7 @@ namespace CALTADEX.ColonyCounting
             m_lut[71] = 0;
             m_lut[72] = 1;
             m_lut[73] = 1;
-            m_lut[74] = 0;
+            m_lut[74] = 1;
             m_lut[75] = 1;
             m_lut[76] = 0;
             m_lut[77] = 0;
