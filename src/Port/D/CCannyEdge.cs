@@ -377,8 +377,8 @@ namespace CALTADEX.Port.D
                 m_TrackedEdges[index] = (ushort)m_EdgeArray.GetSize();
 
                 pEdge.AddPoint(i, j);
-                // From each pixel only the first neighbour at or above the low threshold is
-                // pushed, scanning from the bottom-right. The trace follows one branch rather than
+                // From each pixel only the first unlabelled neighbour at or above the low threshold
+                // is pushed, scanning from the bottom-right. The trace follows one branch rather than
                 // the full connected region.
                 for (int x = iMax; x >= iMin; x--)
                 {
@@ -388,7 +388,7 @@ namespace CALTADEX.Port.D
                         if ((y == j) && (x == i)) continue;
 
                         long mIndex = x + (m_Image.Width * y);
-                        if (m_Magnitude[mIndex] >= m_LowThreshold)
+                        if (m_Magnitude[mIndex] >= m_LowThreshold && m_TrackedEdges[mIndex] == 0)
                         {
                             stack.Push((x, y));
                             exit = true;
