@@ -68,6 +68,7 @@ namespace CALTADEX.Port.D
             m_pBandDetection.SetPeaksArray(new int[GetLaneHeight()]);
             m_pBandDetection.CopyPeaksArray(pChannel.m_pBandDetection);
             m_pBands = new CLaneBands(this, pChannel.m_pBands);
+            m_pMolecularWeight = new CLaneMolecularWeightAndRf(this, pChannel.m_pMolecularWeight);
             m_nTotalRawLaneVol = pChannel.m_nTotalRawLaneVol;
             m_nState = CChannelLane.MEASURED;
         }
