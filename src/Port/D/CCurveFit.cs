@@ -955,6 +955,7 @@ namespace CALTADEX.Port.D
 
             /* initial values */
             double[] pdVals = null;
+            bool[] pbZeroOut = new bool[m_wPtCount];
 
             int iSize = 0;
             POSITION<double> pos = null;
@@ -1030,6 +1031,7 @@ namespace CALTADEX.Port.D
                         if (CVCurveFit.FLOATS_EQUAL(m_pcptPoints[i].GetOutput(), 0.0))
                         {   /* avoid divide by zero error */
                             w_yn = 0.0;
+                            pbZeroOut[i] = true;
                         }
                         else
                         {
@@ -1049,6 +1051,7 @@ namespace CALTADEX.Port.D
                         if (CVCurveFit.FLOATS_EQUAL(m_pcptPoints[i].GetOutput(), 0.0))
                         {   /* avoid divide by zero error */
                             w_yn = 0.0;
+                            pbZeroOut[i] = true;
                         }
                         else
                         {
@@ -1212,14 +1215,14 @@ namespace CALTADEX.Port.D
             }
 
             // The log types replaced outputs with ln(output) before fitting. The outputs are put
-            // back with exp after the scale is undone, so the stored points return to their raw
-            // form.
+            // back with exp after the scale is undone, and zero outputs are set back to 0, so the
+            // stored points return to their raw form.
             if (m_usFitType == CCurveFit.CFIT_LINEARLOG ||
                 m_usFitType == CCurveFit.CFIT_LINEARLOG_ZERO)
             {
                 for (i = 0; i < m_wPtCount; i++)
                 {
-                    w_y0 = Math.Exp(m_pcptPoints[i].GetOutput());
+                    w_y0 = pbZeroOut[i] ? 0.0 : Math.Exp(m_pcptPoints[i].GetOutput());
                     m_pcptPoints[i].SetOutput(w_y0);
                 }
             }
@@ -1536,6 +1539,7 @@ namespace CALTADEX.Port.D
 
             for (int i = 0; i < m_wPtCount; i++)
             {
+                pcptTmpCurvePts[m_wPtCount + i] = new CCurvePt();
                 pcptTmpCurvePts[m_wPtCount + i].SetInput(-m_pcptPoints[i].GetInput());
                 pcptTmpCurvePts[m_wPtCount + i].SetOutput(m_pcptPoints[i].GetOutput());
                 pcptTmpCurvePts[m_wPtCount + i].SetOutlier(false);
@@ -1559,6 +1563,7 @@ namespace CALTADEX.Port.D
 
             for (int i = 0; i < (m_wPtCount / 2); i++)
             {
+                pcptTmpCurvePts[i] = new CCurvePt();
                 pcptTmpCurvePts[i].SetInput(m_pcptPoints[i + m_wPtCount / 2].GetInput());
                 pcptTmpCurvePts[i].SetOutput(m_pcptPoints[i + m_wPtCount / 2].GetOutput());
                 pcptTmpCurvePts[i].SetOutlier(false);
@@ -1742,6 +1747,7 @@ namespace CALTADEX.Port.D
             pOther.GetOptimalParameters(params_, 3);
 
             /* set these and state to current */
+            m_pdOptimalParams = null;
             ReadInCurveParamsFromFile(fitType, fs, params_);
         }
 
@@ -2273,8 +2279,9 @@ namespace CALTADEX.Port.D
            
 
             pdFinalErr = double.NaN;
-            if(usFitType==CFIT_CUBICSPLINE || usFitType== CFIT_CUBICSPLINE_ZERO
+            if((usFitType==CFIT_CUBICSPLINE || usFitType== CFIT_CUBICSPLINE_ZERO
                 || CFIT_LAGRANGE_FIRST_ORDER == usFitType || CFIT_LAGRANGE_FIRST_ORDER_ZERO == usFitType )
+                && m_pcptPoints != null && m_pcptPoints.Length > 0)
             {
                 // The lookup has one entry per whole input value, from 0 up to the largest input
                 // rounded up. For example, a largest input of 7.2 gives 9 entries.
