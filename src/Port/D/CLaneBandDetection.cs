@@ -988,13 +988,14 @@ namespace CALTADEX.Port.D
                         // Two peaks that each rise less than nMinSize above the lowest point
                         // between them are treated as one, and the lower of the two is removed.
                         // When the first peak is the one removed, the later peak becomes the new
-                        // reference only once it passes a separate test.
+                        // reference.
                         if (((pProfile[firstPeakIndex] - secondMin) < nMinSize)
                             && ((pProfile[i] - secondMin) < nMinSize))
                         {
                             if (pProfile[firstPeakIndex] < pProfile[i])
                             {
                                 m_pPeaks[firstPeakIndex] = 0;
+                                firstPeakIndex = i;
                             }
                             else
                             {
