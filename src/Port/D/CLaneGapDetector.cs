@@ -439,7 +439,7 @@ internal class CLaneGapDetector
         int iStart = 0;
         int iEnd = gapCount - 1;
         // Skips leading zero widths, i.e. gaps where no peak width was found. If every width is 0,
-        // iStart ends at gapCount and the index below is out of range.
+        // iStart ends at gapCount and no gap width is set.
         for (int i = 0; i < gapCount; i++)
         {
             if (widths[i] > 0)
@@ -450,6 +450,10 @@ internal class CLaneGapDetector
             {
                 iStart = i + 1;
             }
+        }
+        if (iStart >= gapCount)
+        {
+            return false;
         }
 
         // Median of the non-zero widths. For widths {0, 8, 10, 30}, iStart is 1, iEnd is 3, count
