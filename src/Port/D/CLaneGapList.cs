@@ -488,11 +488,11 @@ namespace CALTADEX.Port.D
                         } while (gap < nSpacings);
 
                         // If the first row already qualifies, no candidates remain. This path
-                        // throws instead of returning false.
+                        // returns false.
                         if (nGaps == 0)
                         {
                             pLeft = pRight = -1;
-                            throw new Exception("does this ever happen?");
+                            return false;
                         }
 
                         // Calc how close the gaps are to the typical spacings ....
