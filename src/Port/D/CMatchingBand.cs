@@ -421,22 +421,22 @@ namespace CALTADEX.Port.D
             }
 
             // We need to see if MW to KMW, higher to lower unit, or KMW to MW, lower to higher unit
-            if ((strMWUnits1 == "Molecular Weight" || strMWUnits1 == "Molecular Weight(kd)") &&
-                (strMWUnits2 == "Molecular Weight" || strMWUnits2 == "Molecular Weight(kd)"))
+            if ((strMWUnits1 == "Molecular Weight" || strMWUnits1 == "Molecular Weight(kd)" || strMWUnits1 == "Molecular Weight (kDa)") &&
+                (strMWUnits2 == "Molecular Weight" || strMWUnits2 == "Molecular Weight(kd)" || strMWUnits2 == "Molecular Weight (kDa)"))
             {
                 return(true);
             }
 
             // We need to see if BP to KBP, higher to lower unit, or KBP to BP, lower to higher unit
-            if ((strMWUnits1 == "Base Pairs" || strMWUnits1 == "Base Pairs(kb)") &&
-                (strMWUnits2 == "Base Pairs" || strMWUnits2 == "Base Pairs(kb)"))
+            if ((strMWUnits1 == "Base Pairs" || strMWUnits1 == "Base Pairs(kb)" || strMWUnits1 == "Base Pairs (kb)") &&
+                (strMWUnits2 == "Base Pairs" || strMWUnits2 == "Base Pairs(kb)" || strMWUnits2 == "Base Pairs (kb)"))
             {
                 return(true);
             }
 
             // We need to see if B to KB, higher to lower unit, or KB to B, lower to higher unit
-            if((strMWUnits1 == "Bases" || strMWUnits1 == "Bases(kb)") &&
-                (strMWUnits2 == "Bases" || strMWUnits2 == "Bases(kb)"))
+            if((strMWUnits1 == "Bases" || strMWUnits1 == "Bases(kb)" || strMWUnits1 == "Bases (kb)") &&
+                (strMWUnits2 == "Bases" || strMWUnits2 == "Bases(kb)" || strMWUnits2 == "Bases (kb)"))
             {
                 return(true);
             }
@@ -464,34 +464,33 @@ namespace CALTADEX.Port.D
                 return (1.0f);
             }
 
-            // These names contain "(kDa)" and a space, while IsUnitsConversionPossible checks
-            // "(kd)" and "(kb)" with no space. A pair with one spelling from each therefore keeps
-            // the factor 1.
-            if (strMWUnitsFrom == "Molecular Weight" && strMWUnitsTo == "Molecular Weight (kDa)")
+            // Both spellings of each kilo unit ("(kDa)"/"(kb)" with a space, "(kd)"/"(kb)" without)
+            // are accepted here and in IsUnitsConversionPossible.
+            if (strMWUnitsFrom == "Molecular Weight" && (strMWUnitsTo == "Molecular Weight (kDa)" || strMWUnitsTo == "Molecular Weight(kd)"))
             {
                 fConversionFactor = 1.0E-3;
             }
-            else if (strMWUnitsFrom == "Molecular Weight (kDa)" && strMWUnitsTo == "Molecular Weight")
+            else if ((strMWUnitsFrom == "Molecular Weight (kDa)" || strMWUnitsFrom == "Molecular Weight(kd)") && strMWUnitsTo == "Molecular Weight")
             {
                 fConversionFactor = 1.0E3f;
             }
 
             // The three families are mutually exclusive, so at most one of these blocks changes
             // the factor.
-            if (strMWUnitsFrom == "Base Pairs" && strMWUnitsTo == "Base Pairs (kb)")
+            if (strMWUnitsFrom == "Base Pairs" && (strMWUnitsTo == "Base Pairs (kb)" || strMWUnitsTo == "Base Pairs(kb)"))
             {
                 fConversionFactor = 1.0E-3;
             }
-            else if (strMWUnitsFrom == "Base Pairs (kb)" && strMWUnitsTo == "Base Pairs")
+            else if ((strMWUnitsFrom == "Base Pairs (kb)" || strMWUnitsFrom == "Base Pairs(kb)") && strMWUnitsTo == "Base Pairs")
             {
                 fConversionFactor = 1.0E3f;
             }
 
-            if (strMWUnitsFrom == "Bases" && strMWUnitsTo == "Bases (kb)")
+            if (strMWUnitsFrom == "Bases" && (strMWUnitsTo == "Bases (kb)" || strMWUnitsTo == "Bases(kb)"))
             {
                 fConversionFactor = 1.0E-3;
             }
-            else if (strMWUnitsFrom == "Bases (kb)" && strMWUnitsTo == "Bases")
+            else if ((strMWUnitsFrom == "Bases (kb)" || strMWUnitsFrom == "Bases(kb)") && strMWUnitsTo == "Bases")
             {
                 fConversionFactor = 1.0E3f;
             }
