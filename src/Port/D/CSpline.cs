@@ -48,6 +48,7 @@ for (int i = 1; i < no_of_handles - 2; i++)
 { v[i + 1] = v[i + 1] - v[i] * b[i] / h[i]; h[i + 1] = h[i + 1] - b[i] * b[i] / h[i]; }
 for (int i = no_of_handles - 2; i > 0; i--) { u[i] = (v[i] - b[i] * u[i + 1]) / h[i]; }
 index = 0;
+if (no_of_handles < 2) { return false; }
 { for (int i = x[0]; i <= x[no_of_handles - 1]; i++)
 {
 // index is reset to 0 after every row, so each row searches again from the first interval.
@@ -60,6 +61,7 @@ points[i - x[0]].y = (int)(s + 0.5); points[i - x[0]].x = i; index = 0; } return
 public static bool CalculateExtraSpline(int[] x, int[] y, int no_of_handles, int x_val, out CPoint new_point)
 { double[] h = new double[no_of_handles], b = new double[no_of_handles], u = new double[no_of_handles], v = new double[no_of_handles]; double s;
 int index;
+if (no_of_handles < 2) { new_point = new CPoint(0, 0); return false; }
 for (int i = 0; i < no_of_handles; i++) { h[i] = b[i] = u[i] = v[i] = 0.0; }
 for (int i = 1; i < no_of_handles - 1; i++) { h[i] = 2 * (x[i + 1] - x[i - 1]); }
 for (int i = 0; i < no_of_handles - 1; i++) { b[i] = x[i + 1] - x[i]; }
@@ -68,7 +70,7 @@ for (int i = 1; i < no_of_handles - 2; i++)
 { v[i + 1] = v[i + 1] - v[i] * b[i] / h[i]; h[i + 1] = h[i + 1] - b[i] * b[i] / h[i]; }
 for (int i = no_of_handles - 2; i > 0; i--) { u[i] = (v[i] - b[i] * u[i + 1]) / h[i]; }
 // Extends the end intervals beyond the handles. Inside the handle range the result is always
-// (0,0), and the return value is always true.
+// (0,0), and the return value is true unless there are fewer than two handles.
 if (x_val < x[0]) { index = 0; s = (x_val - x[index]) / b[index];
 s = (s * y[index + 1] + (1.0 - s) * y[index] + (b[index]) * (b[index]) * (CubicFunction(s) * u[index + 1] + CubicFunction(1.0 - s) * u[index]) / 6.0);
 // The result is stored with x and y swapped back, as (column, row).
@@ -114,7 +116,7 @@ bool insert_before = false; bool top_is_bottom = true;
 while ((pos!=null) && !insert_before) { ppos = pos; pHandle = m_Handles.GetNext(ref pos);
 if (point.y < pHandle.GetCoord().y) { insert_before = true; } else { top_is_bottom = false; } }
 if (pos==null && !insert_before) {
-m_Handles.GetTail().SetCorner(false); pNew.SetCorner(true); m_Handles.AddTail(pNew); }
+if (m_Handles.GetCount() > 0) { m_Handles.GetTail().SetCorner(false); } pNew.SetCorner(true); m_Handles.AddTail(pNew); }
 else { if (top_is_bottom) {
 m_Handles.GetHead().SetCorner(false); pNew.SetCorner(true); }
 m_Handles.InsertBefore(ppos, pNew); }
