@@ -2052,8 +2052,6 @@ namespace CALTADEX.Port.D
                 if (m_pSelectedLane.GetLaneHeight() < 3 || m_pSelectedLane.GetLaneWidth() < 3)
                 {
                     DeleteLane(); //will delete the selected lane
-                    if (cur_lane_number != 1)
-                        cur_lane_number--;
                 }
                 else
                 {
@@ -2062,8 +2060,6 @@ namespace CALTADEX.Port.D
                     if (analysed_channels_count == 0)
                     {
                         DeleteLane(); //will delete the selected lane
-                        if (cur_lane_number != 1)
-                            cur_lane_number--;
                     }
                 }
             }
