@@ -7,9 +7,9 @@ public void SetNext(Standard new_next) { next = new_next; }public string GetStdN
 public void SetName(string new_name) { name = new_name; }public bool IsPermanent() { return permanent; } 
 public string GetMWUnitType() { return mw_unit_type; }public int GetNoWeights() { return weights.GetSize(); }
 /// <summary>
-/// The hash mixes the name with the list object's own hash, while Equals compares only the weights.
+/// The hash uses only the number of weights, since Equals compares only the weights.
 /// </summary>
-public override int GetHashCode() { return name.GetHashCode() ^ weights.GetHashCode(); }
+public override int GetHashCode() { return weights.GetSize(); }
 public Standard() { next = null; mw_unit_type = "Molecular Weight"; permanent = false; }
 public Standard(Standard pStd) : base() {
 next = null; permanent = false; if (pStd != null)
