@@ -171,7 +171,7 @@ namespace CALTADEX.Port.D
             }
 
             int NoOfClusters = pAllClusters.GetCount();
-            if (NoOfClusters < 1)
+            if (NoOfClusters < 1 || (NoOfClusters < 2 && nrows_ > 1))
             {
                 return false;
             }
