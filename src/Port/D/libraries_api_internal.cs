@@ -569,7 +569,7 @@ namespace CALTADEX.Port.D
             int[] RowNumber = new int[m_NoOfCurves + 1];
             for (int j = 0; j < m_NoOfCurves; j++)
             {
-                RowNumber[j] = RowStart;
+                RowNumber[j] = Math.Min(RowStart, m_AreaOfInterest.Height() * m_AreaOfInterest.Width());
                 RowStart += RowLength;
             }
             // 'off the end of the array' test case...
@@ -969,9 +969,8 @@ namespace CALTADEX.Port.D
 
             if (PntDir == eEdgeDir.NORTH_EAST || PntDir == eEdgeDir.EAST || PntDir == eEdgeDir.SOUTH_EAST)
             {
-                // The upper limit is ImWidth, so at the right-hand column the scan reaches the
-                // first pixel of the next row.
-                int losCheckEnd = Math.Min(ImWidth, LastPtInEdge.x + 10);
+                // The upper limit is the last column of the image, so the scan stays on this row.
+                int losCheckEnd = Math.Min(ImWidth - 1, LastPtInEdge.x + 10);
                 for (int i = LastPtInEdge.x + 1; i <= losCheckEnd; i++)
                 {
                     int CanIndex = CanScanWidth + i;
@@ -1022,7 +1021,7 @@ namespace CALTADEX.Port.D
             }
             if (PntDir == eEdgeDir.NORTH_WEST || PntDir == eEdgeDir.WEST || PntDir == eEdgeDir.SOUTH_WEST)
             {
-                int losCheckEnd = Math.Min(ImWidth, FirstPtInEdge.x + 10);
+                int losCheckEnd = Math.Min(ImWidth - 1, FirstPtInEdge.x + 10);
                 for (int i = FirstPtInEdge.x + 1; i <= losCheckEnd; i++)
                 {
                     int CanIndex = CanScanWidth + i;
@@ -1058,7 +1057,7 @@ namespace CALTADEX.Port.D
         public void ProcessDumpArray(ushort[] LookUp)
         {
             int ImWidth = m_pEdges.GetCanny().GetImageDetails().Width;
-            for (int Dump = 0; Dump < m_DumpArray.GetSize(); Dump++)
+            for (int Dump = 1; Dump < m_DumpArray.GetSize(); Dump++)
             {
                 CPoint FirstPtD = m_DumpArray[Dump].GetPoint(0);
                 CPoint LastPtD = m_DumpArray[Dump].GetPoint(m_DumpArray[Dump].GetSize() - 1);
