@@ -519,9 +519,9 @@ namespace CALTADEX.Port
 
 				int pT = nYMin * nPictureWidthINbytes + nXMin * nBytesPerPixel;
 
-				for (int i = 0; i < nHeight; i++)
+				for (int i = 0; i <= nYMax - nYMin; i++)
 				{
-					for (int j = 0; j < nXWidthInBytes; j++)
+					for (int j = 0; j <= nXMax - nXMin; j++)
 					{
 						pTemp[nCount + j] = (int)GetSinglePixelValue(nXMin + j, nYMin + i);
 					}
