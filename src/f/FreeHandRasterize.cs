@@ -579,9 +579,8 @@ namespace CALTADEX.f
                             --wn;            // have  a valid down intersect
                 }
             }
-            // Only positive winding counts as inside, so a polygon wound the other way reports
-            // every point as outside.
-            return wn > 0;
+            // Any nonzero winding counts as inside, so the polygon may be wound either way.
+            return wn != 0;
         }
         static int isLeft(Vec2 P0, Vec2 P1, int x, int y)
         {
