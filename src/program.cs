@@ -46,9 +46,18 @@ internal class Program
     {
       var beforeTime = new DateTime(1970, 1, 1);
       var logFile = logBeforeServe.Substring(6, logBeforeServe.Length - 6);
-      log = async msg => await Retry(tries: 5, cooldownms: 500, async () =>
-          await File.AppendAllTextAsync(
-            logFile, $"{Math.Floor(DateTime.Now.Subtract(beforeTime).TotalMilliseconds)}::{msg}\n"));
+      log = async msg =>
+      {
+        try
+        {
+          await Retry(tries: 5, cooldownms: 500, async () =>
+            await File.AppendAllTextAsync(
+              logFile, $"{Math.Floor(DateTime.Now.Subtract(beforeTime).TotalMilliseconds)}::{msg}\n"));
+        }
+        catch
+        {
+        }
+      };
 
       AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         log($"image-server unhandled error: {e.ExceptionObject}");

@@ -37,8 +37,15 @@ public class HttpTests(Server server)
     static string query(object props) => Uri.EscapeDataString(JsonSerializer.Serialize(props));
 
     [Fact]
-    public async Task RootAnswersTheVersion() =>
+    public async Task RootAnswersTheVersion()
+    {
         Assert.Equal("1.2", (await server.GetJson("")).GetProperty("version").GetString());
+
+        // a log file that cannot be written does not stop the server
+        using var unlogged = new Server("--log=" + server.File("missing/server.log"));
+        await Task.Delay(3000);
+        Assert.Equal("1.2", (await unlogged.GetJson("")).GetProperty("version").GetString());
+    }
 
     [Fact]
     public async Task HandshakeAnswersTheFalseColours() =>
