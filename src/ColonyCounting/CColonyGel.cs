@@ -227,21 +227,21 @@ public class CColonyGel:CGelBase {
         };
         return retVal;
     }
-    public void applySettings(CALTADEX.JSONBody.DetectColonyParamsBody detectParams, CALTADEX.JSONBody.ColonyBackground backgroundSubtract = null) { //1
+    public void applySettings(CALTADEX.JSONBody.DetectColonyParamsBody detectParams, CALTADEX.JSONBody.ColonyBackground backgroundSubtract = null) {
         backgroundSubtract ??= new CALTADEX.JSONBody.ColonyBackground { backgroundMethod = SUBMODE_NO_SUBTRACT, nonSpotMargin = g_nModeNonSpotMarginDefault };
-        CSpotDetectParams spotDetectParams = CSpotDetectParams.fromJSON(detectParams); //1.1
+        CSpotDetectParams spotDetectParams = CSpotDetectParams.fromJSON(detectParams);
         SetSpotDetectParams(spotDetectParams);
 
         // Manual mode with no rectangle falls back to no subtraction before the mode is stored.
-        if (backgroundSubtract.backgroundMethod == CGelBase.SUBMODE_MANUAL_SUBTRACT) { //1.2
+        if (backgroundSubtract.backgroundMethod == CGelBase.SUBMODE_MANUAL_SUBTRACT) {
             var rect = backgroundSubtract.manualBackgroundRect;
             if (!rect.HasValue)
                 backgroundSubtract.backgroundMethod = CGelBase.SUBMODE_NO_SUBTRACT;
         }
-        SetBackgroundMode(backgroundSubtract.backgroundMethod); //1.3
+        SetBackgroundMode(backgroundSubtract.backgroundMethod);
         var rect2 = backgroundSubtract.manualBackgroundRect;
         // A background is always created; without a rectangle it is the 1x1 one at the origin.
-        CreateNewManBackground(CRect.r(rect2?? new CALTADEX.f.Recti(0,0,1,1))); //1.4
-        SetModeNonSpotMargin(backgroundSubtract.nonSpotMargin); //1.5
+        CreateNewManBackground(CRect.r(rect2?? new CALTADEX.f.Recti(0,0,1,1)));
+        SetModeNonSpotMargin(backgroundSubtract.nonSpotMargin);
     }
 }
