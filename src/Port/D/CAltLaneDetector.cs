@@ -145,8 +145,8 @@ namespace CALTADEX.Port.D
 
         public CPoint OTPtoLTP(CPoint point)
         { // convert OTP to LTP
-            point.x -= (int)(m_ImageRect.left);
-            point.y -= (int)(m_ImageRect.top);
+            point.x -= m_ImageRect.left;
+            point.y -= m_ImageRect.top;
             // Integer division truncates. A round trip through LTPtoOTP loses up to
             // reductionFactor-1 pixels.
             point.x /= m_TiffReductionFactor;
@@ -212,7 +212,7 @@ namespace CALTADEX.Port.D
                         CPoint temppoint = LTPtoOTP(CPoint.pt((int)(temp), height));
                         // Centres are rescaled from original pixels to the caller's
                         // ReductionFactor and stay as floats.
-                        temp = (float)temppoint.x /(float)ReductionFactor;
+                        temp = temppoint.x / (float)ReductionFactor;
                         if (i == 0)
                         {
                             height = temppoint.y/ReductionFactor;

@@ -236,7 +236,7 @@ namespace CALTADEX.Port.D
                         else height = 0;
                         float temp =  m_LaneCentresMatrix[i,j];
                         CPoint temppoint = LTPtoOTP(CPoint.pt((int)(temp), height));
-                        temp = (float)temppoint.x /(float)ReductionFactor;
+                        temp = temppoint.x / (float)ReductionFactor;
                         if (i == 0)
                         {
                             height = temppoint.y/ReductionFactor;
@@ -398,8 +398,8 @@ namespace CALTADEX.Port.D
 
         public CPoint OTPtoBLTP(CPoint point)
         { // convert OTP to BLTP
-            point.x -= (int)(m_ImageRect.left);
-            point.y -= (int)(m_ImageRect.top);
+            point.x -= m_ImageRect.left;
+            point.y -= m_ImageRect.top;
             point.x /= m_TiffReductionFactor;
             point.y /= m_TiffReductionFactor;
             return point;

@@ -1092,7 +1092,7 @@ namespace CALTADEX.Port.D
 
             int no_of_tot_slots = den * no_of_slots;
 
-            float den2 = (float)no_of_slots / (float)no_of_tot_slots;
+            float den2 = no_of_slots / (float)no_of_tot_slots;
 
             int i1, i2;
             var pBinNum = new int[no_of_slots];

@@ -42,7 +42,7 @@ internal class CBoxGrimace {
 		if (start_x_position == end_x_position)
 			slope = (start_y_position - end_y_position) / 1.0;
 		else
-			slope = (double) (start_y_position - end_y_position) / (double) (start_x_position - end_x_position);
+			slope = (start_y_position - end_y_position) / (double) (start_x_position - end_x_position);
 
 		intercept = start_y_position - (slope * start_x_position);
 

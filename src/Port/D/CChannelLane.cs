@@ -123,7 +123,7 @@ namespace CALTADEX.Port.D
             switch (nProfileScale)
             {
                 case SCALE_PIXEL_POSITION:
-                    nProfilePoint = ((double)(nPixel) / (double)m_pLane.GetRefPhase());
+                    nProfilePoint = (nPixel / (double)m_pLane.GetRefPhase());
                     break;
                 case SCALE_MM:
                     nProfilePoint = (nPixel / nPixelsPerMM);

@@ -1103,7 +1103,7 @@ namespace CALTADEX.Port.D
                     pos = m_ParamList.GetHeadPosition();
                     while (pos != null)
                     {
-                        pdVals[iSize++] = (double)m_ParamList.GetNext(ref pos);
+                        pdVals[iSize++] = m_ParamList.GetNext(ref pos);
                     }
 
                     SetFunctionParameters(pdVals, iSize);
@@ -2495,7 +2495,7 @@ namespace CALTADEX.Port.D
             {
                 // Reference comparison: the passed point is skipped, so only a different point
                 // with the same input counts as a duplicate.
-                if ((object)m_pcptPoints[i] != (object)pCurvePt)
+                if (m_pcptPoints[i] != pCurvePt)
                 {
                     GetPairValue(i, out w_input, out w_output);
                     if (CVCurveFit.FLOATS_EQUAL(w_input, d_input))
@@ -2511,7 +2511,7 @@ namespace CALTADEX.Port.D
             {
                 for (int i = 0; i < GetPairCount(); i++)
                 {
-                    if ((object)m_pcptPoints[i] == (object)pCurvePt)
+                    if (m_pcptPoints[i] == pCurvePt)
                     {
                         DeleteSamplePair(i);
                         break;

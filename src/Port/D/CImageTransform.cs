@@ -82,7 +82,7 @@ namespace CALTADEX.Port.D
 
 			// Starts with no image, so the AOI and upper bound are zeroed and every curve query
 			// returns its empty result until real inputs arrive.
-			SetInputs((CTiff.CroppedTiff) null);
+			SetInputs(null);
 		}
 
 
@@ -114,7 +114,7 @@ namespace CALTADEX.Port.D
 			DeleteCurves();
 
 			// only do anything if allowed to do so
-			if ( pTiff != (CroppedTiff) null )
+			if ( pTiff != null)
 			{
 				m_pTiff = pTiff;
 				// get the complete allowable area
@@ -142,7 +142,7 @@ namespace CALTADEX.Port.D
 			}
 			else
 			{
-				m_pTiff = (CroppedTiff) null;
+				m_pTiff = null;
 				m_AreaOfInterest = CRect.r(0,0,0,0);
 				m_UpperBound = 0;
 				return false;

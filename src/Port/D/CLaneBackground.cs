@@ -275,12 +275,12 @@ internal class CLaneBackground
                 nEnd = m;
                 double profilePoint = m_pChannel.GetProfilePoint(nStart);
                 double profilePoint2 = m_pChannel.GetProfilePoint(nEnd);
-                dSlope = (profilePoint2 - profilePoint) / (double)(nEnd - nStart);
-                dIntercept = profilePoint2 - dSlope * (double)nEnd;
+                dSlope = (profilePoint2 - profilePoint) / (nEnd - nStart);
+                dIntercept = profilePoint2 - dSlope * nEnd;
                 for (int n = nStart; n < nEnd; n++)
                 {
                     double profilePoint3 = m_pChannel.GetProfilePoint(n);
-                    m_pBackground[n] = dSlope * (double)n + dIntercept;
+                    m_pBackground[n] = dSlope * n + dIntercept;
                     if (m_pBackground[n] > profilePoint3)
                     {
                         m_pBackground[n] = profilePoint3;
@@ -315,20 +315,20 @@ internal class CLaneBackground
             double profilePoint3 = m_pChannel.GetProfilePoint(i);
             if (nMinProfileIndex == i)
             {
-                dSegmentSlope = (profilePoint2 - profilePoint3) / (double)(nAnchor - i);
-                dIntercept = profilePoint2 - dSegmentSlope * (double)nAnchor;
+                dSegmentSlope = (profilePoint2 - profilePoint3) / (nAnchor - i);
+                dIntercept = profilePoint2 - dSegmentSlope * nAnchor;
                 for (long n = nAnchor; n < i + 1; n++)
                 {
-                    m_pBackground[n] = dSegmentSlope * (double)n + dIntercept;
+                    m_pBackground[n] = dSegmentSlope * n + dIntercept;
                 }
                 break;
             }
-            dSlopeToMin = (profilePoint2 - profilePoint) / (double)(nMinProfileIndex - nAnchor);
+            dSlopeToMin = (profilePoint2 - profilePoint) / (nMinProfileIndex - nAnchor);
             if (i == 1)
             {
                 dPrevSlope = dSlopeToMin;
             }
-            dPointSlope = (profilePoint3 - profilePoint) / (double)(nMinProfileIndex - i);
+            dPointSlope = (profilePoint3 - profilePoint) / (nMinProfileIndex - i);
             if (dSlopeToMin > dPointSlope)
             {
                 bBelowLine = true;
@@ -336,11 +336,11 @@ internal class CLaneBackground
             if (dPointSlope > dPrevSlope && bBelowLine)
             {
                 double profilePoint4 = m_pChannel.GetProfilePoint(i - 1);
-                dSegmentSlope = (profilePoint2 - profilePoint4) / (double)(nAnchor - i + 1);
-                dIntercept = profilePoint2 - dSegmentSlope * (double)nAnchor;
+                dSegmentSlope = (profilePoint2 - profilePoint4) / (nAnchor - i + 1);
+                dIntercept = profilePoint2 - dSegmentSlope * nAnchor;
                 for (long n = nAnchor; n < i - 1; n++)
                 {
-                    m_pBackground[n] = dSegmentSlope * (double)n + dIntercept;
+                    m_pBackground[n] = dSegmentSlope * n + dIntercept;
                 }
                 nAnchor = i - 1;
                 profilePoint2 = profilePoint4;
@@ -359,20 +359,20 @@ internal class CLaneBackground
             double profilePoint5 = m_pChannel.GetProfilePoint(j);
             if (nMinProfileIndex == j)
             {
-                dSegmentSlope = (profilePoint2 - profilePoint5) / (double)(nAnchor - j);
-                dIntercept = profilePoint2 - dSegmentSlope * (double)nAnchor;
+                dSegmentSlope = (profilePoint2 - profilePoint5) / (nAnchor - j);
+                dIntercept = profilePoint2 - dSegmentSlope * nAnchor;
                 for (long n = nAnchor; n > j - 1; n--)
                 {
-                    m_pBackground[n] = dSegmentSlope * (double)n + dIntercept;
+                    m_pBackground[n] = dSegmentSlope * n + dIntercept;
                 }
                 break;
             }
-            dSlopeToMin = (profilePoint2 - profilePoint) / (double)(nAnchor - nMinProfileIndex);
+            dSlopeToMin = (profilePoint2 - profilePoint) / (nAnchor - nMinProfileIndex);
             if (j == laneHeight - 2)
             {
                 dPrevSlope = dSlopeToMin;
             }
-            dPointSlope = (profilePoint5 - profilePoint) / (double)(j - nMinProfileIndex);
+            dPointSlope = (profilePoint5 - profilePoint) / (j - nMinProfileIndex);
             if (dSlopeToMin > dPointSlope)
             {
                 bBelowLine = true;
@@ -380,11 +380,11 @@ internal class CLaneBackground
             if (dPointSlope > dPrevSlope && bBelowLine)
             {
                 double profilePoint6 = m_pChannel.GetProfilePoint(j + 1);
-                dSegmentSlope = (profilePoint2 - profilePoint6) / (double)(nAnchor - j - 1);
-                dIntercept = profilePoint2 - dSegmentSlope * (double)nAnchor;
+                dSegmentSlope = (profilePoint2 - profilePoint6) / (nAnchor - j - 1);
+                dIntercept = profilePoint2 - dSegmentSlope * nAnchor;
                 for (long n = nAnchor; n > j + 1; n--)
                 {
-                    m_pBackground[n] = dSegmentSlope * (double)n + dIntercept;
+                    m_pBackground[n] = dSegmentSlope * n + dIntercept;
                 }
                 nAnchor = j + 1;
                 profilePoint2 = profilePoint6;
@@ -453,7 +453,7 @@ internal class CLaneBackground
             for (int j = (int)input; j <= (int)input2; j++)
             {
                 double profilePoint = m_pChannel.GetProfilePoint(j);
-                m_pBackground[j] = (double)(slope * (float)j + intercept);
+                m_pBackground[j] = slope * j + intercept;
                 if (m_pBackground[j] > profilePoint)
                 {
                     m_pBackground[j] = profilePoint;
@@ -652,7 +652,7 @@ internal class CLaneBackground
         int result = -1;
         for (int i = 0; i != -1 && i < m_ManBasePts.GetSize() - 1; i++)
         {
-            if (m_ManBasePts[i].GetInput() < (float)nPixelPos && m_ManBasePts[i + 1].GetInput() > (float)nPixelPos)
+            if (m_ManBasePts[i].GetInput() < nPixelPos && m_ManBasePts[i + 1].GetInput() > nPixelPos)
             {
                 result = i + 1;
             }
@@ -729,7 +729,7 @@ internal class CLaneBackground
         int nSegment = -1;
         for (int i = 0; i != -1 && i < m_ManBasePts.GetSize() - 1; i++)
         {
-            if (m_ManBasePts[i].GetInput() < (float)nPixelPos && m_ManBasePts[i + 1].GetInput() > (float)nPixelPos)
+            if (m_ManBasePts[i].GetInput() < nPixelPos && m_ManBasePts[i + 1].GetInput() > nPixelPos)
             {
                 nSegment = i;
             }
@@ -743,7 +743,7 @@ internal class CLaneBackground
         float input2 = m_ManBasePts[nSegment + 1].GetInput();
         float fSlope = fRise / (input - input2);
         float fIntercept = (float)((double)m_ManBasePts[nSegment].GetOutput() - (double)(fSlope * m_ManBasePts[nSegment].GetInput()));
-        float fLineValue = fSlope * (float)nPixelPos + fIntercept;
+        float fLineValue = fSlope * nPixelPos + fIntercept;
         if (Math.Abs(fLineValue - nYValue) < fProximity)
         {
             result = fLineValue;

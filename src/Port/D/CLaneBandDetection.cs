@@ -1567,7 +1567,7 @@ namespace CALTADEX.Port.D
         public int GetLastEdgePosition()
         {
 
-            int nHeight = (int)m_pChannel.GetLaneHeight();
+            int nHeight = m_pChannel.GetLaneHeight();
             bool found = false;
             int index;
 

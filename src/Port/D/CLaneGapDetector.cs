@@ -215,8 +215,8 @@ internal class CLaneGapDetector
                     {
 
                         position.x = pGap.GetPosition(0).x;
-                        position.x -= (int)m_AOI.left;
-                        m_pImageTransform.GetValue((int)3, (int)position.x, out value, false);
+                        position.x -= m_AOI.left;
+                        m_pImageTransform.GetValue(3, position.x, out value, false);
                         pGap.SetValue(value);
                     }
 
@@ -268,7 +268,7 @@ internal class CLaneGapDetector
                 Ctr.x = m_IntermedGaps[index].GetGapAtIndex(j).GetPosition(0).x;
                 m_IntermedGaps[index].GetGapAtIndex(j).Move(Ctr);
             }
-            Ctr.y += (int)tempHeight;
+            Ctr.y += tempHeight;
         }
 
         // Decide whether the gap spacing - which gaps to look at
@@ -431,7 +431,7 @@ internal class CLaneGapDetector
             CLaneGap pLaneGap = m_LaneGaps.GetGapAtIndex(i);
             int xPosition = pLaneGap.GetPosition(pLaneGap.GetLength() / 2).x;
 
-            int w = m_pImageTransform.GetPeakWidth(3, xPosition - (int)m_AOI.left, 90);
+            int w = m_pImageTransform.GetPeakWidth(3, xPosition - m_AOI.left, 90);
             widths[i] = w;
         }
 
@@ -520,7 +520,7 @@ internal class CLaneGapDetector
 
         // Rounds the width divided by the spacing to the nearest lane count. For example, 500 /
         // 120 = 4.17 gives 4.
-        int noOfLanes = (int)((float)(m_AOI.Width()) / (float)typicalSpacing + 0.5);
+        int noOfLanes = (int)(m_AOI.Width() / (float)typicalSpacing + 0.5);
         m_pImageTransform.CalculateDataQuality(noOfLanes);
     }
 
@@ -571,7 +571,7 @@ internal class CLaneGapDetector
 
     public int GetLaneXPosition(int LaneIndex, int yPosition)
     {
-        return m_LaneGaps.GetLaneXPosition((int)LaneIndex, yPosition);
+        return m_LaneGaps.GetLaneXPosition(LaneIndex, yPosition);
     }
 
     // Side trough detection
@@ -588,7 +588,7 @@ internal class CLaneGapDetector
         int x_Right = m_LaneGaps.GetGapAtIndex(NoOfGaps - 1).GetPosition(m_AOI.Height() / 2).x;
         int laneSpacing = m_LaneGaps.GetTypicalSpacing(true);
 
-        int OffsetL = x_Left - (int)m_AOI.left;
+        int OffsetL = x_Left - m_AOI.left;
         int OffsetR = m_AOI.right - x_Right;
         // Side gaps are only added where a margin of at least one lane spacing exists beside the
         // outermost gap.
@@ -608,7 +608,7 @@ internal class CLaneGapDetector
         for(int i = 0 ; i < NoOfGaps ; i++)
         {
             int xGap = m_LaneGaps.GetGapAtIndex(i).GetPosition(m_AOI.Height() / 2).x;
-            int xPosition = xGap - (int)m_AOI.left;
+            int xPosition = xGap - m_AOI.left;
 
             m_pImageTransform.GetTroughDetails(3, xPosition, out int width, out double ValR, out int width1, out double ValL);
 
@@ -647,9 +647,9 @@ internal class CLaneGapDetector
         {
             CPoint xy;
             xy.x = x_Left - laneSpacing;
-            xy.y = (int)m_AOI.top;
+            xy.y = m_AOI.top;
             double v;
-            m_pImageTransform.GetValue((int)3, (int)xy.x, out v, true);
+            m_pImageTransform.GetValue(3, xy.x, out v, true);
             CLaneGap pLaneGap = new CLaneGap(xy, m_AOI.Height(), m_AOI, v);
             pLaneGap.SetConfidence(0);
             // An extrapolated side gap is placed one spacing beyond the outermost gap and has zero
@@ -661,9 +661,9 @@ internal class CLaneGapDetector
         {
             CPoint xy;
             xy.x = x_Right + laneSpacing;
-            xy.y = (int)m_AOI.top;
+            xy.y = m_AOI.top;
             double v;
-            m_pImageTransform.GetValue((int)3, (int)xy.x, out v, true);
+            m_pImageTransform.GetValue(3, xy.x, out v, true);
             CLaneGap pLaneGap = new CLaneGap(xy, m_AOI.Height(), m_AOI, v);
             pLaneGap.SetConfidence(0);
             m_LaneGaps.AddGapToEnd(pLaneGap);
@@ -689,7 +689,7 @@ internal class CLaneGapDetector
             CLaneGap pLaneGap = m_LaneGaps.GetGapAtIndex(i);
             int xy = pLaneGap.GetLength() / 2;
             int xPosition = pLaneGap.GetPosition(xy).x;
-            int Inversion = m_pImageTransform.GetPeakInversion(xPosition - (int)m_AOI.left);
+            int Inversion = m_pImageTransform.GetPeakInversion(xPosition - m_AOI.left);
 
             switch (Inversion)
             {

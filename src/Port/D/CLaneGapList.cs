@@ -103,7 +103,7 @@ namespace CALTADEX.Port.D
                             // Round the distance to the nearest whole number of spacings: with
                             // m_Spacing 40 and a distance of 95, n = (int)(2.375 + 0.5) = 2, so
                             // the expected position is pos1 + 80.
-                            int n = (int)(((float)(pos2 - pos1) / (float)m_Spacing) + 0.5);
+                            int n = (int)(((pos2 - pos1) / (float)m_Spacing) + 0.5);
                             // Slack grows with the number of spacings crossed, so a gap two
                             // spacings away may be off by 2 * m_Spacing / 5 and still count.
                             int del = slack * n;
@@ -162,7 +162,7 @@ namespace CALTADEX.Port.D
                             pos2 = pLaneGap.GetPosition(0).x;
                             // Mirror of the right-hand pass: the distance is pos1 - pos2 because
                             // the walk goes towards smaller x.
-                            int n = (int)(((float)(pos1 - pos2) / (float)m_Spacing) + 0.5);
+                            int n = (int)(((pos1 - pos2) / (float)m_Spacing) + 0.5);
                             int del = slack * n;
                             int limit = pos1 - m_Spacing * n;
                             if (System.Math.Abs(pos2 - limit) <= del)
@@ -283,7 +283,7 @@ namespace CALTADEX.Port.D
 
                     // Number of typical spacings that fit in this interval, rounded. For delta 100
                     // and m_Spacing 40, n = 3, so two gaps are inserted at steps of 33.
-                    int n = (int)(((float)(delta) / (float)m_Spacing) + 0.5);
+                    int n = (int)((delta / (float)m_Spacing) + 0.5);
                     if (n > 1)
                     {
                         int stepSize = delta / n;
@@ -561,7 +561,7 @@ namespace CALTADEX.Port.D
                     nOktoGaps = (nOktoGaps / 2) + 1;
 
                     float limit;
-                    float nMid = ((float)(nSpacings - 1)) / 2.0f;
+                    float nMid = (nSpacings - 1) / 2.0f;
                     limit = nSpacings;
                     for (int ii = 0; ii < nOktoGaps; ii++)
                     {
@@ -707,7 +707,7 @@ namespace CALTADEX.Port.D
                 for (int row = 0; row < MatrixHeight; row++)
                 {
                     //  position across - left(row) divided by (r-l)(row)
-                    float norm = (float)(pGap.GetHandlePos(row).x - pRows[row].left) / pRows[row].rght_minus_left;
+                    float norm = (pGap.GetHandlePos(row).x - pRows[row].left) / pRows[row].rght_minus_left;
                     Normalisations[col, row] = norm;
                 }
                 col++;
@@ -819,7 +819,7 @@ namespace CALTADEX.Port.D
                         CRect AOI = pCurves.GetAOI();
                         // The AOI is split into equal bands, one per spread; the bottom band alone
                         // is analysed for vertical edges.
-                        int btmRowHeight = (int)(((float)AOI.Height() / (float)NoOfSpreads) + 0.5);
+                        int btmRowHeight = (int)((AOI.Height() / (float)NoOfSpreads) + 0.5);
 
                         // Set the AOI to only contain the bottom row
                         AOI.top = AOI.bottom - btmRowHeight;
@@ -848,7 +848,7 @@ namespace CALTADEX.Port.D
             int GapLength = pLaneGap.GetLength();
 
             // Spread j is sampled at the centre of its band: TopPos + delta * (j + 0.5).
-            double delta = (double)GapLength / (double)NoOfSpreads;
+            double delta = GapLength / (double)NoOfSpreads;
 
             int TopPos = pLaneGap.GetPosition(0).y;
             double sum = delta / 2 + TopPos;
@@ -1188,7 +1188,7 @@ namespace CALTADEX.Port.D
                     {
                         // k is the offset into the inner gap's window for its interpolated shift.
                         // With a fraction of 0.5, i = 4 and j = 10, k = 7.
-                        int k = (int)(((float)(j - i)) * pNormalisations[pos, 0] + (float)i + 0.5);
+                        int k = (int)((j - i) * pNormalisations[pos, 0] + i + 0.5);
                         k += jj;
                         sum += pPreCalcs[k];
                         ++pos;

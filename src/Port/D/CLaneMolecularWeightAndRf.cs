@@ -71,7 +71,7 @@ namespace CALTADEX.Port.D
                     // index. Example: 200 profile points over 100 rows read points 0, 2, 4 … 198,
                     // and 100 points over 400 rows repeat each point four times. The index stays
                     // below nMWLookupSize because i stays below laneHeight.
-                    int nPosOfProfile = (int)(i * ((double)nMWLookupSize / (double)laneHeight));
+                    int nPosOfProfile = (int)(i * (nMWLookupSize / (double)laneHeight));
                     m_molecularWeightLookup.Add(pMWLookup[nPosOfProfile]);
                 }
             }
@@ -469,7 +469,7 @@ namespace CALTADEX.Port.D
                             // lane's start lies between the two standards' starts. Example: starts
                             // of 100 (left) and 300 (right) with 150 here give a ratio of 0.25, so
                             // Rf = 0.75 × left Rf + 0.25 × right Rf.
-                            double nRatio = (double)(nStartPoint - nLeftStartPoint) / (double)(nRightStartPoint - nLeftStartPoint);
+                            double nRatio = (nStartPoint - nLeftStartPoint) / (double)(nRightStartPoint - nLeftStartPoint);
                             double nRf = (pBand.GetRf() * (1 - nRatio) + pTopBand.GetRf() * nRatio);
 
                             nPos = -1;

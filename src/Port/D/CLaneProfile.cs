@@ -277,7 +277,7 @@ namespace CALTADEX.Port.D
             int nUpperPosition = nPeakPosition + nAverageEdge;
             if (nUpperPosition > nMaxLength - 1)
             {
-                nUpperPosition = (int)(nMaxLength - 1);
+                nUpperPosition = nMaxLength - 1;
             }
 
             double nTestHeight;
@@ -564,7 +564,7 @@ namespace CALTADEX.Port.D
 
             //get pointer to resulting image
             int[] byteData;
-            byteData = (int[])hTiffBlock;
+            byteData = hTiffBlock;
 
             //get the profile
             for (int i = 0; i < lTiffBlockHeight; i++)
@@ -572,7 +572,7 @@ namespace CALTADEX.Port.D
                 double lRowSum = 0;
                 for (int j = 0; j < lTiffBlockWidth; j++)
                 {
-                    int pValue = (int)byteData[j + i * lTiffBlockWidth];
+                    int pValue = byteData[j + i * lTiffBlockWidth];
                     pDataPtr[j] = pValue;
                     lRowSum = lRowSum + pDataPtr[j];
                 }

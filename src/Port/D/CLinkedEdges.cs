@@ -226,7 +226,7 @@ namespace CALTADEX.Port.D
 
         public int GetNoOfLinkedEdges()
         {
-            return (int)m_LinkedEdgeArray.GetSize();
+            return m_LinkedEdgeArray.GetSize();
         }
 
         public CEdgeChain GetEdge(int Index)

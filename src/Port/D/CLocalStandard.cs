@@ -28,7 +28,7 @@ namespace CALTADEX.Port.D
         {
             // Out-of-range indices return false instead of throwing.
             return weights_used.GetSize() > index && (index) >= 0
-                        && weights_used[(int)index];
+                        && weights_used[index];
         }
 
         public double GetTopSelectedWeight()

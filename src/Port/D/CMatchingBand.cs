@@ -277,7 +277,7 @@ namespace CALTADEX.Port.D
 
         public double GetMW(int part)
         {
-            return m_nMolecularWeight[(int)part];
+            return m_nMolecularWeight[part];
         }
 
         public double GetRf()
@@ -379,7 +379,7 @@ namespace CALTADEX.Port.D
         public void ClearMatches()
         {
             SetRefBandNum(CMatchingBand.UNMATCHED);
-            SetMatched((int)CMatchingBand.NOT_MATCHED);
+            SetMatched(NOT_MATCHED);
             SetMatchEdited(false);
         }
 

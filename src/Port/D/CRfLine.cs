@@ -312,14 +312,14 @@ namespace CALTADEX.Port.D
                 int offset = head_handle.GetCoord().x;
                 // Each segment's slope is recomputed when a handle is reached; two handles sharing
                 // an x would divide by zero.
-                float slope = ((float)(second_handle.GetCoord().y - first_handle.GetCoord().y)) / ((float)(second_handle.GetCoord().x - first_handle.GetCoord().x));
+                float slope = (second_handle.GetCoord().y - first_handle.GetCoord().y) / ((float)(second_handle.GetCoord().x - first_handle.GetCoord().x));
                 for (int i = 0; i < no_of_points; i++)
                 {
                     if (second_handle.GetCoord().x == i + offset && position != null)
                     {
                         first_handle = second_handle;
                         second_handle = handle_list.GetNext(ref position);
-                        slope = ((float)(second_handle.GetCoord().y - first_handle.GetCoord().y)) / ((float)(second_handle.GetCoord().x - first_handle.GetCoord().x));
+                        slope = (second_handle.GetCoord().y - first_handle.GetCoord().y) / ((float)(second_handle.GetCoord().x - first_handle.GetCoord().x));
                     }
                     points[i].x = i + offset;
                     points[i].y = (int)(slope * (points[i].x - first_handle.GetCoord().x)) + first_handle.GetCoord().y;
@@ -370,7 +370,7 @@ namespace CALTADEX.Port.D
                 { //interpolate the 1st handle
                     // Columns left of the first handle continue the first segment's slope, and
                     // columns right of the last continue the last segment's.
-                    float slope = ((float)(second_fchandle.GetCoord().y - first_chandle.GetCoord().y)) / ((float)(second_fchandle.GetCoord().x - first_chandle.GetCoord().x));
+                    float slope = (second_fchandle.GetCoord().y - first_chandle.GetCoord().y) / ((float)(second_fchandle.GetCoord().x - first_chandle.GetCoord().x));
                     temppoints[i].x = i;
                     temppoints[i].y = (int)(slope * (temppoints[i].x - first_chandle.GetCoord().x)) + first_chandle.GetCoord().y;
                 }
@@ -383,7 +383,7 @@ namespace CALTADEX.Port.D
                 else
                 {		//interpolate the last handle
                     //to find the slope we can use the last two handles
-                    float slope = ((float)(last_chandle.GetCoord().y - second_lchandle.GetCoord().y)) / ((float)(last_chandle.GetCoord().x - second_lchandle.GetCoord().x));
+                    float slope = (last_chandle.GetCoord().y - second_lchandle.GetCoord().y) / ((float)(last_chandle.GetCoord().x - second_lchandle.GetCoord().x));
                     temppoints[i].x = i;
                     temppoints[i].y = (int)(slope * (temppoints[i].x - second_lchandle.GetCoord().x)) + second_lchandle.GetCoord().y;
                 }

@@ -308,15 +308,15 @@ namespace CALTADEX.Port.D
 
 			// The window covers op_size samples from i - op_size/2 up to i + op_size/2 - 1, which
 			// keeps i + j inside the array.
-			for (int i = (int) (op_size / 2); i < m_wPtCount - (int) (op_size + 1) / 2; i ++)
+			for (int i = op_size / 2; i < m_wPtCount - (op_size + 1) / 2; i ++)
 			{
-				for (int j = -(int) op_size / 2; j < (int) op_size / 2; j ++)
+				for (int j = -op_size / 2; j < op_size / 2; j ++)
 				{
 					averages[i] += m_pcptPoints[i + j].GetOutput();
 				}
 			}
 			
-			for (int i = (int) (op_size / 2); i < m_wPtCount - (int) (op_size + 1) / 2; i ++)
+			for (int i = op_size / 2; i < m_wPtCount - (op_size + 1) / 2; i ++)
 				averages[i] = averages[i] / op_size;
 
 			for (int i = 1; i < m_wPtCount - 1; i ++)
@@ -631,7 +631,7 @@ namespace CALTADEX.Port.D
 			}
 		
 			// Normalize results to range 0-255
-			double nm_factor = (double) 255 / pMax;
+			double nm_factor = 255 / pMax;
 			pMax = 255;
 			for(int i = 0; i < pSize; i++)
 			{
@@ -856,7 +856,7 @@ namespace CALTADEX.Port.D
 
 			// The section length rounds up, so the last section may be shorter. For example, 100
 			// points in 3 sections gives 34, 34 and 32.
-			int increment = (int)Math.Ceiling((double) m_wPtCount / (double) NoOfSections);
+			int increment = (int)Math.Ceiling(m_wPtCount / (double) NoOfSections);
 			int start = 0, sect_count = 0;
 			while (start < m_wPtCount)
 			{
@@ -992,12 +992,12 @@ namespace CALTADEX.Port.D
 	    					
 							// class_code is the rounded number of typical spacings in the gap.
 							// When it is 1, no extra peak fits between the two.
-							int class_code = (int)((float) class_sep / (float) TypicalSpacing + 0.5);
+							int class_code = (int)(class_sep / (float) TypicalSpacing + 0.5);
 							if (class_code > 1)						// Can't fit a peak in the gaps
 							{
 								// Calculate the peak spacing for this gap then fit its evenly over the gap
-								int class_mult = (int)((float) class_sep / (float) class_code + 0.5);
-								int end_pos = (int)((float) (i - rght_fnd) / (float) class_mult + 0.5);
+								int class_mult = (int)(class_sep / (float) class_code + 0.5);
+								int end_pos = (int)((i - rght_fnd) / (float) class_mult + 0.5);
 								int Match = System.Math.Abs(rght_fnd + class_mult * end_pos - i);
 								if (Match < smallest)
 								{
@@ -1009,7 +1009,7 @@ namespace CALTADEX.Port.D
 
 						if (!rght_found && left_found)
 						{
-							int class_code = (int)((float)(left_fnd - i) / (float)TypicalSpacing + 0.5);
+							int class_code = (int)((left_fnd - i) / (float)TypicalSpacing + 0.5);
 							int Match = System.Math.Abs(left_fnd - TypicalSpacing * class_code - i);
 							if (Match < smallest)
 							{
@@ -1020,7 +1020,7 @@ namespace CALTADEX.Port.D
 
 						if (rght_found && !left_found)
 						{
-							int class_code = (int)((float)(i - rght_fnd) / (float)TypicalSpacing + 0.5);
+							int class_code = (int)((i - rght_fnd) / (float)TypicalSpacing + 0.5);
 							int Match = System.Math.Abs(rght_fnd + TypicalSpacing * class_code - i);
 							if (Match < smallest)
 							{
@@ -1130,9 +1130,9 @@ namespace CALTADEX.Port.D
 				pos = pPositions.GetAt(rght_fnd);
 				// Spacing is rounded to the nearest multiple of the typical spacing, and the
 				// allowed error grows with that multiple.
-				spacing = (int) ((float) (pos - last_pos) / (float) TypicalSpacing + 0.5);
+				spacing = (int) ((pos - last_pos) / (float) TypicalSpacing + 0.5);
 				max_error = max_spacing_deviation * spacing;
-				int place_to_be = last_pos + (int)(TypicalSpacing * spacing);
+				int place_to_be = last_pos + TypicalSpacing * spacing;
 				if (Math.Abs(pos - place_to_be) <= max_error) 
 				{
 					// there's a match, is there another peak that is a better match ?
@@ -1184,9 +1184,9 @@ namespace CALTADEX.Port.D
 			while (left_fnd >= 0)
 			{
 				pos = pPositions.GetAt(left_fnd);
-				spacing = (int) ((float) (last_pos - pos) / (float) TypicalSpacing + 0.5);
+				spacing = (int) ((last_pos - pos) / (float) TypicalSpacing + 0.5);
 				max_error = max_spacing_deviation * spacing;
-				end_pos = last_pos - (int)(TypicalSpacing * spacing);
+				end_pos = last_pos - TypicalSpacing * spacing;
 				if (Math.Abs(pos - end_pos) <= max_error) 
 				{
 					// there's a match, is there another peak that is a better match ?

@@ -189,12 +189,12 @@ namespace CALTADEX.Port.D
             // Divides by the zoom to turn screen pixels into image pixels; the cast truncates
             // toward zero.
             CPoint p_start_point;
-            p_start_point.x = (int)((float)start_point.x / zoom_factor);
-            p_start_point.y = (int)((float)start_point.y / zoom_factor);
+            p_start_point.x = (int)(start_point.x / zoom_factor);
+            p_start_point.y = (int)(start_point.y / zoom_factor);
 
             CPoint p_end_point;
-            p_end_point.x = (int)((float)end_point.x / zoom_factor);
-            p_end_point.y = (int)((float)end_point.y / zoom_factor);
+            p_end_point.x = (int)(end_point.x / zoom_factor);
+            p_end_point.y = (int)(end_point.y / zoom_factor);
 
             int tmp;
             if (p_end_point.x < p_start_point.x)
@@ -225,7 +225,7 @@ namespace CALTADEX.Port.D
             this.vertical_grimace_list.AddTail(p_new_grimace);  //end
 
             // This is the full pitch per lane. For a 400 pixel wide box with 4 lanes it is 100.
-            this.lane_width = (float)(p_end_point.x - p_start_point.x) / (float)no_of_new_lanes;
+            this.lane_width = (p_end_point.x - p_start_point.x) / (float)no_of_new_lanes;
 
             // The drawn lane width is that percentage of the pitch, cut to an even number so the
             // lane centre falls on a whole pixel. At 100 pitch and 80 percent it is 80; 81 would
@@ -249,7 +249,7 @@ namespace CALTADEX.Port.D
             {
                 // Never reached with one lane, which keeps the division by (lanes-1) away from
                 // zero.
-                float inter_lane_gap = (float)(p_end_point.x - p_start_point.x - a_lane_width) / (float)(no_of_new_lanes - 1);
+                float inter_lane_gap = (p_end_point.x - p_start_point.x - a_lane_width) / (float)(no_of_new_lanes - 1);
 
                 for (int lane_count = 0; lane_count < no_of_new_lanes; lane_count++)
                 {
@@ -293,7 +293,7 @@ namespace CALTADEX.Port.D
             p_new_grimace = new CBoxGrimace(corner_points[1].x, corner_points[3].x, corner_points[1].y, corner_points[3].y);
             this.vertical_grimace_list.AddTail(p_new_grimace);  //end
 
-            this.lane_width = (float)(corner_points[1].x - corner_points[0].x) / (float)no_of_new_lanes;
+            this.lane_width = (corner_points[1].x - corner_points[0].x) / (float)no_of_new_lanes;
 
             int a_lane_width = (int)(this.lane_width * this.percentage_width / 100f);
             a_lane_width -= a_lane_width % 2;
@@ -305,7 +305,7 @@ namespace CALTADEX.Port.D
 
             if (no_of_new_lanes > 1)
             {
-                float inter_lane_gap = (float)(corner_points[1].x - corner_points[0].x - a_lane_width) / (float)(no_of_new_lanes - 1);
+                float inter_lane_gap = (corner_points[1].x - corner_points[0].x - a_lane_width) / (float)(no_of_new_lanes - 1);
 
                 for (int lane_count = 0; lane_count < no_of_new_lanes; lane_count++)
                 {
@@ -863,7 +863,7 @@ namespace CALTADEX.Port.D
                         // share of the box width for one lane. For example, a 300 pixel row with 3
                         // lanes gives 100.
                         left_distance_from_yvalue = pLeftGrimace.GetYVal(c1, max_distance_between_handles);
-                        temp_width = (float)(pRightGrimace.GetYVal(c1, max_distance_between_handles) - left_distance_from_yvalue) /
+                        temp_width = (pRightGrimace.GetYVal(c1, max_distance_between_handles) - left_distance_from_yvalue) /
                                      (float)new_total_lanes;
                         if (temp_width < min_width)
                         {
@@ -1326,8 +1326,8 @@ namespace CALTADEX.Port.D
                 {
                     res = GEL_STRETCH_BOX_MOVE_VERT_EDGE;
                 }
-                this.starting_mouse_point.x = (int)((float)mouse_point.x / zoom_factor);
-                this.starting_mouse_point.y = (int)((float)mouse_point.y / zoom_factor);
+                this.starting_mouse_point.x = (int)(mouse_point.x / zoom_factor);
+                this.starting_mouse_point.y = (int)(mouse_point.y / zoom_factor);
             }
 
             if (bJustTesting)

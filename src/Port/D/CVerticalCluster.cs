@@ -100,8 +100,8 @@ namespace CALTADEX.Port.D {
 				m_Right_Extent = 0;
 			}
 			else {
-				m_Left_Extent = (int)left_extent_total / num_bands;
-				m_Right_Extent = (int)right_extent_total / num_bands;
+				m_Left_Extent = left_extent_total / num_bands;
+				m_Right_Extent = right_extent_total / num_bands;
 			}
 			SetMiddle();
 		}
@@ -138,11 +138,11 @@ namespace CALTADEX.Port.D {
 			pos = FindPosition(pNewBand);
 			if (pos == null) {
 				// ...this one goes after them
-				m_Bands.AddTail((CRegion)pNewBand);
+				m_Bands.AddTail(pNewBand);
 			}
 			else {
 				// ...or here
-				m_Bands.InsertBefore(pos, (CRegion)pNewBand);
+				m_Bands.InsertBefore(pos, pNewBand);
 			}
 		}
 
@@ -545,7 +545,7 @@ namespace CALTADEX.Port.D {
 				}
 			}
 			if (width_cnt != 0) {
-				width = (int)tot_width / width_cnt;
+				width = tot_width / width_cnt;
 			}
 			else {
 				return -1;

@@ -151,7 +151,7 @@ namespace CALTADEX.Port.D
                     // Rejects detections whose lanes would be 3 px wide or less. The value is AOI
                     // width / lane count × percent width / 100. For example, 200 px / 10 lanes ×
                     // 15% = 3, which is rejected.
-                    if ((int)(((float)(aoi.right - aoi.left + 1) / (float)m_pAutoLaneDetector.GetNoOfLanes()) * (float)percent_width / (float)(100f)) <= 3)
+                    if ((int)(((aoi.right - aoi.left + 1) / (float)m_pAutoLaneDetector.GetNoOfLanes()) * percent_width / (float)(100f)) <= 3)
                         detected = false;
                     else
                     {
@@ -236,7 +236,7 @@ namespace CALTADEX.Port.D
                 {
                     // Threshold is 1% of the tier height, rounded. For example, 250 rows gives 3
                     // (2.5 + 0.5).
-                    int threshold = (int)((double)(tier_area.Height()) / 100.0 + 0.5);
+                    int threshold = (int)(tier_area.Height() / 100.0 + 0.5);
                     CSize usr_ext;
                     usr_ext = CSize.sz(0, 0);
 
@@ -247,11 +247,11 @@ namespace CALTADEX.Port.D
                     // tier bottom, and the user top only if it lies more than the threshold below
                     // the tier top. Limits too close to the edge are ignored.
                     if (usr_ext.cy > 0)
-                        if (usr_ext.cy < (int)(tier_area.bottom - threshold))
+                        if (usr_ext.cy < tier_area.bottom - threshold)
                             tier_area.bottom = usr_ext.cy;
 
                     if (usr_ext.cx > 0)
-                        if (usr_ext.cx > (int)(tier_area.top + threshold))
+                        if (usr_ext.cx > tier_area.top + threshold)
                             tier_area.top = usr_ext.cx;
 
                     found_lanes = m_pAltLaneDetector.DetectLanes(m_multiChannelTiff[0], tier_area, LaneType);
@@ -261,7 +261,7 @@ namespace CALTADEX.Port.D
                         float estimated_lane_width = m_pAltLaneDetector.GetLaneWidth();
                         int percent_width = m_pAltLaneDetector.GetPercentWidth();
 
-                        if ((int)(((float)(aoi.right - aoi.left + 1) / (float)m_pAltLaneDetector.GetNoOfLanes()) * (float)percent_width / (float)(100f)) <= 3)
+                        if ((int)(((aoi.right - aoi.left + 1) / (float)m_pAltLaneDetector.GetNoOfLanes()) * percent_width / (float)(100f)) <= 3)
                             found_lanes = false;
                         else
                             found_lanes = AutoPostProcessingAlt(aoi, estimated_lane_width, percent_width, LaneType, m_pAltLaneDetector, bCombining);
@@ -503,8 +503,8 @@ namespace CALTADEX.Port.D
         private void AddDummyLanes(CRect ImageRect, int LaneWidth, ref Lane ppFirstLane, ref Lane ppLastLane, out int pLanesAddedLeft, out int pLanesAddedRight)
         {
             //add any lane which should exist - but currently do not
-            int NoOfLanesToAddRightEnd = (int)(ImageRect.right - ppLastLane.GetRightMostPoint() - LaneWidth / 2) / LaneWidth;
-            int NoOfLanesToAddLeftEnd = (int)(ppFirstLane.GetLeftMostPoint() - LaneWidth / 2 - ImageRect.left) / LaneWidth;
+            int NoOfLanesToAddRightEnd = (ImageRect.right - ppLastLane.GetRightMostPoint() - LaneWidth / 2) / LaneWidth;
+            int NoOfLanesToAddLeftEnd = (ppFirstLane.GetLeftMostPoint() - LaneWidth / 2 - ImageRect.left) / LaneWidth;
 
             pLanesAddedRight = 0;
             pLanesAddedLeft = 0;
@@ -1017,7 +1017,7 @@ namespace CALTADEX.Port.D
         public int FindVeryBottom(int ImageHeight, int BtmOfGel)
         {
             // Subtracts 1% of the image height (integer division).
-            return (BtmOfGel - (int)(ImageHeight / 100));
+            return (BtmOfGel - ImageHeight / 100);
         }
 
 
@@ -1840,12 +1840,12 @@ namespace CALTADEX.Port.D
             int NoOfLanesToAddRightEnd = tmp1R / LaneWidth;
             // Counts round up when the remainder exceeds 0.9 of a lane. For example, 3.95 lanes
             // gives 4.
-            if (((float)tmp1R / (float)LaneWidth) - NoOfLanesToAddRightEnd > 0.9)
+            if ((tmp1R / (float)LaneWidth) - NoOfLanesToAddRightEnd > 0.9)
                 NoOfLanesToAddRightEnd++;
 
             int tmp2R = (ppFirstLane.GetHalfHeightPoint() - LaneWidthPixels / 2 - ImageRect.left);
             int NoOfLanesToAddLeftEnd = tmp2R / LaneWidth;
-            if (((float)tmp2R / (float)LaneWidth) - NoOfLanesToAddLeftEnd > 0.9)
+            if ((tmp2R / (float)LaneWidth) - NoOfLanesToAddLeftEnd > 0.9)
                 NoOfLanesToAddLeftEnd++;
 
             pLanesAddedRight = 0;

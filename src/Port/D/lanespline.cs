@@ -311,7 +311,7 @@ namespace CALTADEX.Port.D
                     int NextLane = i + 1;
                     for (; FilledLanes[NextLane] == 0; NextLane++) ;
                     // Interpolate the lanes positions
-                    float fracy = (float)(i - PrevLane) / (float)(NextLane - PrevLane);
+                    float fracy = (i - PrevLane) / (float)(NextLane - PrevLane);
                     for (int h = 0; h < ncols_; h++)
                     {
                         float delta_width = (this[NextLane, h] - this[PrevLane, h]);
@@ -425,15 +425,15 @@ namespace CALTADEX.Port.D
                     // a third up to 10, a half beyond.
                     if (level <= 5)
                     {
-                        Tolerance = MinLaneSpacing / (float)5;
+                        Tolerance = MinLaneSpacing / 5;
                     }
                     else if (level <= 10)
                     {
-                        Tolerance = MinLaneSpacing / (float)3;
+                        Tolerance = MinLaneSpacing / 3;
                     }
                     else
                     {
-                        Tolerance = MinLaneSpacing / (float)2;
+                        Tolerance = MinLaneSpacing / 2;
                     }
 
                     int start = 0;
@@ -535,7 +535,7 @@ namespace CALTADEX.Port.D
                     float max_offset = (float)this[Centre, i];
                     float LeftLane, RightLane;
                     // Now check that this centre stays put
-                    float FullLane = (float)actual_lane_width;
+                    float FullLane = actual_lane_width;
                     float RightX = max_offset, LeftX = max_offset;
                     // RightX is the lowest allowed position, one lane width right of the left
                     // neighbour. For lane 0 it stays at the centre itself, so that bound never
@@ -694,7 +694,7 @@ namespace CALTADEX.Port.D
             int NoOfBins = ((int)(SpacingUpperBound / NoOfBinItems)) + 1;
             int SideLength = NoOfBinItems * NoOfBins;
             // This equals 1 / NoOfBinItems. The largest spacing lands in the last bin.
-            float ExpansionFactor = (float)(NoOfBins) / (float)SideLength;
+            float ExpansionFactor = NoOfBins / (float)SideLength;
 
             int[] bins = new int[NoOfBins];
             float[] bin_sums = new float[NoOfBins];

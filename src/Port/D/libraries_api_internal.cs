@@ -563,7 +563,7 @@ namespace CALTADEX.Port.D
 
             // RowLength defines how much data will be passed to each class of the CSignalProcessor array.
             // It is representative of the AOI height divided by m_NoOfCurves.
-            int RowLength = (int)(((float)m_AreaOfInterest.Height() / (float)m_NoOfCurves) + 0.5) * m_AreaOfInterest.Width();
+            int RowLength = (int)((m_AreaOfInterest.Height() / (float)m_NoOfCurves) + 0.5) * m_AreaOfInterest.Width();
             int RowStart = 0;
 
             int[] RowNumber = new int[m_NoOfCurves + 1];
@@ -1413,7 +1413,7 @@ namespace CALTADEX.Port.D
                         // A negative response is folded to its magnitude before clamping. This
                         // branch never needs a lower clamp because Abs already gives a value of 0
                         // or more.
-                        Grey = Math.Min((long)pTiff.maxGrey, Math.Abs(Grey));
+                        Grey = Math.Min(pTiff.maxGrey, Math.Abs(Grey));
                         pNew[ImagePtr++] = (int)Grey;
                     }
                 }
@@ -1438,7 +1438,7 @@ namespace CALTADEX.Port.D
                         // The absolute value is taken before the divide and the bias. A negative
                         // bias can therefore push the result below zero, which is why there is a
                         // lower clamp at 0 here. A denominator of 0 would throw on this line.
-                        ConvVal = Math.Max(0L, Math.Min((long)pTiff.maxGrey, Grey / m_nDenominator + m_nBias));
+                        ConvVal = Math.Max(0L, Math.Min(pTiff.maxGrey, Grey / m_nDenominator + m_nBias));
 
                         pNew[ImagePtr++] = (int)ConvVal;
                     }
@@ -1498,7 +1498,7 @@ namespace CALTADEX.Port.D
                     // The weight index uses a fixed stride of 3, so this path only matches a mask
                     // that is 3 wide. Weights is read in its original 9-entry order;
                     // DoConvolution8bit compacts it only after all border pixels are done.
-                    nConv += (Weights[i + k * 3] * pSrc[(long)ImagePtr + (long)j * (long)xImSize]);
+                    nConv += (Weights[i + k * 3] * pSrc[ImagePtr + j * (long)xImSize]);
                     j--;
                 }
                 ImagePtr += 1;
@@ -1508,7 +1508,7 @@ namespace CALTADEX.Port.D
             nConv = (nConv / m_nDenominator) + m_nBias;
             // The clamp here is a fixed 0..255, while the inner pixels clamp to pTiff.maxGrey.
             nConv = BOUND(nConv, 0, 255);
-            pNew[xMaskCenter + (long)(yImSize - 1 - yMaskCenter) * (long)xImSize] = (int)nConv;
+            pNew[xMaskCenter + (yImSize - 1 - yMaskCenter) * (long)xImSize] = nConv;
 
             return true;
         }
