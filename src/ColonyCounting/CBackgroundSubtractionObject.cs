@@ -191,7 +191,7 @@ public static class CBackgroundSubtractionObject {
         if (nUsableArea <= nPixelIntensityRange)
             nValueHistIntervals = 1;
         else
-            nValueHistIntervals = (int)Math.Ceiling((float)nUsableArea / (float)nPixelIntensityRange);
+            nValueHistIntervals = (int)Math.Ceiling(nUsableArea / (float)nPixelIntensityRange);
 
         // do the averages
         // common for high end and low end
@@ -242,7 +242,7 @@ public static class CBackgroundSubtractionObject {
         // Returns true even if the histogram is empty; the value then stays 0.
         if (nMaxPixels > 0) // if the histogram was nonzero
             for (int i1 = nMaxPixelHistIndex; i1 <= nMaxPixelHistIndex + nPixelVectorLength - 1; i1++)
-                pModalCalVal += pTiff.GetCalibratedValue((uint)(i1)) * ((double)(hPixelArray[i1]) / (double)(nMaxPixels));
+                pModalCalVal += pTiff.GetCalibratedValue((uint)(i1)) * (hPixelArray[i1] / (double)(nMaxPixels));
 
         return true;
     }

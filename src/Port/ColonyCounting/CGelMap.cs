@@ -117,7 +117,7 @@ namespace CALTADEX.Port.ColonyCounting
             double percentDetectedArea = 0.0;
             if (numSpotPixels > 0)
             {
-                percentDetectedArea = (double)numSpotPixels / (double)numTotalPixels;
+                percentDetectedArea = numSpotPixels / (double)numTotalPixels;
             }
 
             return percentDetectedArea;
@@ -127,7 +127,7 @@ namespace CALTADEX.Port.ColonyCounting
         {
             DrawChord(pChord.m_StartPoint.x,
                       pChord.m_StartPoint.y,
-                      (int)(pChord.m_ChordLength),
+                      pChord.m_ChordLength,
                       PixelValue);
         }
 
@@ -173,17 +173,17 @@ namespace CALTADEX.Port.ColonyCounting
             int Radius = Diameter / 2;
             // With Radius 5, MaxLength is 25, and each row's half-width is moved so that offset² +
             // h² stays as close to 25 as it can.
-            int MaxLength = (int)Math.Pow((double)Radius, 2);
+            int MaxLength = (int)Math.Pow(Radius, 2);
             int PixelXoffset = Radius;
             int RowLength = Diameter;
             CPoint NewPoint = CPoint.pt(Point.x - PixelXoffset, Point.y);
             int ClippedLength = RowLength;
             ValidateCoords(ref NewPoint, ref ClippedLength);
-            SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
+            SetPixelValues(NewPoint, ClippedLength, SPOT_PIXEL);
 
             for (int h = 1; h <= Radius; h++)
             {
-                int DY2 = (int)Math.Pow((double)h, 2);
+                int DY2 = (int)Math.Pow(h, 2);
 
                 bool CheckForBetter;
                 // The offset narrows by one whenever the narrower step (B) or the diagonal step
@@ -191,7 +191,7 @@ namespace CALTADEX.Port.ColonyCounting
                 // so that steep parts of the arc can drop several columns in one row.
                 do
                 {
-                    int A2 = (int)Math.Pow((double)PixelXoffset, 2) + DY2;
+                    int A2 = (int)Math.Pow(PixelXoffset, 2) + DY2;
                     int B2 = (int)Math.Pow(((double)PixelXoffset - 1), 2) + DY2;
                     int C2 = (int)Math.Pow(((double)PixelXoffset - 1), 2) + (int)Math.Pow(((double)h - 1), 2);
                     double Ad = Math.Abs((double)(A2 - MaxLength));
@@ -214,7 +214,7 @@ namespace CALTADEX.Port.ColonyCounting
                 if ((NewPoint.y >= 0) && (NewPoint.y < m_MapRect.Height()))
                 {
                     ValidateCoords(ref NewPoint, ref ClippedLength);
-                    SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
+                    SetPixelValues(NewPoint, ClippedLength, SPOT_PIXEL);
                 }
 
                 // The row below uses the same start point and length as the row above, clipped
@@ -224,7 +224,7 @@ namespace CALTADEX.Port.ColonyCounting
                 if ((NewPoint.y >= 0) && (NewPoint.y < m_MapRect.Height()))
                 {
                     ValidateCoords(ref NewPoint, ref ClippedLength);
-                    SetPixelValues(NewPoint, ClippedLength, (byte)CGelMap.SPOT_PIXEL);
+                    SetPixelValues(NewPoint, ClippedLength, SPOT_PIXEL);
                 }
             }
         }
@@ -272,7 +272,7 @@ namespace CALTADEX.Port.ColonyCounting
                 AOICenter.y -= m_MapRect.top - AOI.top;
             }
 
-            int MaxLength = (int)Math.Pow((double)Radius, 2);
+            int MaxLength = (int)Math.Pow(Radius, 2);
             int PixelXoffset = Radius;
             int RowLength = 0;
             CPoint Point = CPoint.pt(AOICenter.x - PixelXoffset, AOICenter.y);
@@ -302,12 +302,12 @@ namespace CALTADEX.Port.ColonyCounting
 
             for (int h = 1; h <= Radius; h++)
             {
-                int DY2 = (int)Math.Pow((double)h, 2);
+                int DY2 = (int)Math.Pow(h, 2);
 
                 bool CheckForBetter;
                 do
                 {
-                    int A2 = (int)Math.Pow((double)PixelXoffset, 2) + DY2;
+                    int A2 = (int)Math.Pow(PixelXoffset, 2) + DY2;
                     int B2 = (int)Math.Pow(((double)PixelXoffset - 1), 2) + DY2;
                     int C2 = (int)Math.Pow(((double)PixelXoffset - 1), 2) + (int)Math.Pow(((double)h - 1), 2);
                     double Ad = Math.Abs((double)(A2 - MaxLength));

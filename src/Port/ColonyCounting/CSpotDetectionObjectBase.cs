@@ -180,7 +180,7 @@ public class CSpotDetectionObjectBase
 
 		// Starts at the pixel-count ratio and is lowered by each operator position; the result is
 		// rescaled to a sensitivity-style figure below.
-		float NofOperatorPixelsRatio = ((float)sumsRowWidth)/((float)noiseSqrCount);
+		float NofOperatorPixelsRatio = sumsRowWidth / ((float)noiseSqrCount);
 
 		// trawl the operator across the row
 		PhantomTrawlOperatorAcrossRow(pHeaderRow, pFooterRow, pSumsRow, croppedAOI, opRadius, 
@@ -257,7 +257,7 @@ public class CSpotDetectionObjectBase
 
 		// Normalises by pixel counts so a ratio of 1.0 means equal mean intensity in ring and
 		// core.
-		float NofOperatorPixelsRatio = ((float)noiseSqrCount)/((float)sumsRowWidth);
+		float NofOperatorPixelsRatio = noiseSqrCount / ((float)sumsRowWidth);
 
 		// trawl the operator across the row
 		BlueTableTrawlOperatorAcrossRow(pHeaderRow, pFooterRow, pSumsRow, croppedAOI, opRadius, 
@@ -503,11 +503,11 @@ public class CSpotDetectionObjectBase
 			int sumInner		= SumInsideIntensities(pSumsRow, xOpPos, NoiseRadius, LeftMostColumnIndex);
 
 			// work out the discriminating value
-			float discrim		= ((float)sumInner + (float)SumInsideBackground) * Discriminant;
+			float discrim		= (sumInner + (float)SumInsideBackground) * Discriminant;
 
 			// if (sum of outside + Background factor) is less than (sum of inner + Background factor) * discriminant then 
 			// there is a spot at the operator position
-			if ((float)sumOuter + (float)SumOutsideBackground < discrim)
+			if (sumOuter + (float)SumOutsideBackground < discrim)
 				pGelMap.SetPixelValues(GelMapIndex, 1, 255);
 			GelMapIndex++;
 		}
@@ -524,12 +524,12 @@ public class CSpotDetectionObjectBase
 				NoiseRadius, LeftMostColumnIndex);
 
 			// sum the core of the operator
-			float sumInner		= (float)SumInsideIntensities(pSumsRow, xOpPos, NoiseRadius, LeftMostColumnIndex) + (float)SumInsideBackground;
+			float sumInner		= SumInsideIntensities(pSumsRow, xOpPos, NoiseRadius, LeftMostColumnIndex) + (float)SumInsideBackground;
 
 			// A zero denominator is skipped so it cannot produce infinity.
 			if (sumInner != 0.0f)
 			{
-				float ratio = ((float)sumOuter + (float)SumOutsideBackground) / sumInner;
+				float ratio = (sumOuter + (float)SumOutsideBackground) / sumInner;
 				if (ratio < MinRatio)
 					MinRatio = ratio;
 			}
@@ -547,11 +547,11 @@ public class CSpotDetectionObjectBase
 				NoiseRadius, LeftMostColumnIndex);
 
 			// sum the core of the operator
-			float sumInner		= (float)SumInsideIntensities(pSumsRow, xOpPos, NoiseRadius, LeftMostColumnIndex) + (float)SumInsideBackground;
+			float sumInner		= SumInsideIntensities(pSumsRow, xOpPos, NoiseRadius, LeftMostColumnIndex) + (float)SumInsideBackground;
 			if (sumInner == 0.0)
                 continue;
 
-		    float ratio			= (((float)sumOuter + (float)SumOutsideBackground) / sumInner) * NofOperatorPixelsRatio;
+		    float ratio			= ((sumOuter + (float)SumOutsideBackground) / sumInner) * NofOperatorPixelsRatio;
 
 			// Ratios of 1 or more fall outside every bin; this also keeps index7 below the table
 			// size.

@@ -40,7 +40,7 @@ namespace CALTADEX.Port.ColonyCounting
             for (int i = 0; i < numpels; i++)
             {
                 var pel = pels[i];
-                map.SetPixelValues(pel, 1, (byte)0);
+                map.SetPixelValues(pel, 1, 0);
             }
         }
 

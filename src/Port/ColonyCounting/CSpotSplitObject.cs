@@ -496,7 +496,7 @@ namespace CALTADEX.Port.ColonyCounting
                                 entry.xCoord = colIndex;
                                 entry.yCoord = rowIndex;
                                 entry.index = index;
-                                entry.distance = (int)n1;
+                                entry.distance = n1;
                                 // New entries go to the front of the list, so each level list is
                                 // in reverse scan order.
                                 pPelList[n].Insert(0, entry);
