@@ -138,7 +138,7 @@ namespace CALTADEX.ImageServer
             {
                  return ImageSlice.autoRange(image.page[page]);
             } else {
-                return new range_t(0,(int)image.page[0].greyUpperBound);   
+                return new range_t(0, image.page[0].greyUpperBound);   
             }
         }
 

@@ -395,7 +395,7 @@ namespace CALTADEX.Port
 		{
 			// Only v == 0 is supported; any other value throws.
 			if (v != 0) throw new NotSupportedException();
-			return getter((int)p.x, (int)p.y);
+			return getter(p.x, p.y);
 		}
 
 		public int GetMemoryReductionFactor() => 1;

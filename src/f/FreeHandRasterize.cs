@@ -168,7 +168,7 @@ namespace CALTADEX.f
         }
         public static bool contains(Recti a, Vec2i p)
         {
-            return Recti.contains(a, (double)p.x, (double)p.y);
+            return Recti.contains(a, p.x, p.y);
         }
         /// <summary>
         /// Rectangles that do not overlap give a negative w or h rather than an empty rectangle.
@@ -405,7 +405,7 @@ namespace CALTADEX.f
             // example, a total of 30 with count 4 puts samples at 0, 10, 20 and 30.
             var meanDistance = dist.Last() / (count - 1);
 
-            double[] xInterp = Enumerable.Range(0, count).Select(x => (double)x * meanDistance).ToArray(); // uniform interval 
+            double[] xInterp = Enumerable.Range(0, count).Select(x => x * meanDistance).ToArray(); // uniform interval 
 
             var xs = Interpolate(dist, x, xInterp);
             var ys = Interpolate(dist, y, xInterp);

@@ -30,7 +30,7 @@ namespace CALTADEX.ImageLib.TIFF
         /// </summary>
         public double lookup(int i)
         {
-            return (double)i * (double)i / 42948.0;
+            return i * (double)i / 42948.0;
         }
     }
 }

@@ -562,7 +562,7 @@ public static class Measure
 		m_Ball = new double[m_Radius + 1];
 
 		for (int pos = 0; pos <= m_Radius; pos++)
-			m_Ball[m_Radius - pos] = Math.Sqrt((double)(m_Radius * m_Radius - (m_Radius - pos) * (m_Radius - pos))) * m_SlopeCorrection;
+			m_Ball[m_Radius - pos] = Math.Sqrt(m_Radius * m_Radius - (m_Radius - pos) * (m_Radius - pos)) * m_SlopeCorrection;
 
 		// The first loop erodes by taking the lowest ball position under the data. The second loop
 		// dilates by raising the baseline to the ball's top. Together they trace the underside of
