@@ -508,7 +508,7 @@ public class CSpotDetectionObjectBase
 			// if (sum of outside + Background factor) is less than (sum of inner + Background factor) * discriminant then 
 			// there is a spot at the operator position
 			if (sumOuter + (float)SumOutsideBackground < discrim)
-				pGelMap.SetPixelValues(GelMapIndex, 1, 255);
+				pGelMap.SetPixelValues(GelMapIndex, 1, CGelMap.SPOT_PIXEL);
 			GelMapIndex++;
 		}
 	}

@@ -165,7 +165,7 @@ namespace CALTADEX.Port.ColonyCounting
             CPoint[] Pels = FindLinePixels(StartPoint, EndPoint, out nNumPixels);
             for (int i=0; i < nNumPixels; i++)
             {
-                m_pEditMap.SetPixelValues(Pels[i], 1, 255);
+                m_pEditMap.SetPixelValues(Pels[i], 1, CGelMap.SPOT_PIXEL);
             }
             m_AffectedArea = CRect.r(StartPoint, EndPoint);
             m_AffectedArea.NormalizeRect();
@@ -246,7 +246,7 @@ namespace CALTADEX.Port.ColonyCounting
             // Want to make the edge a binary level at the point clicked.
             // Draw a single edge pixel, which will be used to dilate pixels that neighbour
             // greater than nMinIntensity (which is based on the amount the user clicked up or down from 'Point')
-            m_pEditMap.SetPixelValues(Point, 1, 255);
+            m_pEditMap.SetPixelValues(Point, 1, CGelMap.SPOT_PIXEL);
 
             // Extent of what to measure changed during the peak dilation...
             UpdateAffectedArea(Point, 0);
@@ -293,7 +293,7 @@ namespace CALTADEX.Port.ColonyCounting
                     RemoveSpotExtra(pSpot);
 
                     TotalAreaAffected.UnionRect(TotalAreaAffected, AreaAffected);
-                    pGelMap.DrawChords(pSpot.m_BinaryImage, 255);
+                    pGelMap.DrawChords(pSpot.m_BinaryImage, CGelMap.SPOT_PIXEL);
                     if (pAffectedSpots != null)
                         pAffectedSpots.Add(pSpot);
                 }
@@ -323,16 +323,16 @@ namespace CALTADEX.Port.ColonyCounting
                     int nOffset = nRow * GelSize.cx + nCol;
                     if (m_DrawType == DRAWING)
                     {
-                        if (pEditPels[nOffset] == 255)
+                        if (pEditPels[nOffset] == CGelMap.SPOT_PIXEL)
                         {
-                            pGelPels[nOffset] = 255;
+                            pGelPels[nOffset] = CGelMap.SPOT_PIXEL;
                         }
                     }
                     else
                     {
-                        if (pEditPels[nOffset] == 255)
+                        if (pEditPels[nOffset] == CGelMap.SPOT_PIXEL)
                         {
-                            pGelPels[nOffset] = 0;
+                            pGelPels[nOffset] = CGelMap.EMPTY_PIXEL;
                         }
                     }
                 }
@@ -442,7 +442,7 @@ namespace CALTADEX.Port.ColonyCounting
             m_pEditMap.ValidateCoords(ref StartPoint, ref LineLength);
 
             // Set a line in the overlays...
-            m_pEditMap.SetPixelValues(StartPoint, LineLength, 255);
+            m_pEditMap.SetPixelValues(StartPoint, LineLength, CGelMap.SPOT_PIXEL);
         }
 
         /// <summary>
@@ -704,10 +704,10 @@ namespace CALTADEX.Port.ColonyCounting
             int nOffset = pPoint.y * GelSize.cx + pPoint.x;
 
             if ((pPoint.y >= 0) && 
-                (pMapValues[nOffset] == 0) &&
+                (pMapValues[nOffset] == CGelMap.EMPTY_PIXEL) &&
                 (pTiff.GetAveragePixelValue(pPoint) >= MinIntensity))
             {
-                pMapValues[nOffset] = 255;
+                pMapValues[nOffset] = CGelMap.SPOT_PIXEL;
                 UpdateAffectedArea(pPoint, 0);
 
                 // Now add this pixel to the list...
