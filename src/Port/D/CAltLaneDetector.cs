@@ -104,8 +104,7 @@ namespace CALTADEX.Port.D
         {
             if (!m_LaneCentresMatrix.Initialise(NoOfLanes,no_of_positions,pFirstLane.GetTopLeftHandlePos()!.y,pFirstLane.GetLaneHeight()))
                 return false;
-            bool ok = m_LaneCentresMatrix.FillMatrixFromLanes(pFirstLane);
-            return ok;
+            return m_LaneCentresMatrix.FillMatrixFromLanes(pFirstLane);
         }
 
 
