@@ -272,6 +272,21 @@ public class HttpTests(Server server)
         });
     }
 
+    // lanes of 48 at 80, 160...; the centre moves by y * shift / 10 going down; bands 8 rows high
+    [Theory]
+    [InlineData(4, 460, 300, 2, 170, 220, 60, new[] { 60, 120, 180, 240 })]
+    [InlineData(3, 300, 200, -1, 120, 240, 40, new[] { 66, 132 })]
+    public async Task DetectLanesFollowsLeaningLanes(int count, int width, int height, int shift, int lane, int background, int band, int[] bands)
+    {
+        int[] centres = [.. Enumerable.Range(1, count).Select(i => 80 * i)];
+        var slices = await server.Load(tiff($"leaning{count}.tif", width, height, (x, y) =>
+            !centres.Any(c => x >= c + y * shift / 10 - 24 && x < c + y * shift / 10 + 24) ? background : bands.Any(b => y >= b && y < b + 8) ? band : lane));
+        var lanes = (await server.Post("detectlanes", new { slice = slices, aoi = new { x = 0, y = 0, w = 0, h = 0 }, percentWidth = 90 })).GetProperty("lanes");
+        Assert.Equal(count, lanes.GetArrayLength());
+        Assert.All(lanes.EnumerateArray().Zip(centres), l => Assert.All(l.First.GetProperty("points").EnumerateArray(), p =>
+            Assert.InRange(p.GetProperty("x").GetDouble() - (int)p.GetProperty("y").GetDouble() * shift / 10, l.Second - 24, l.Second + 24)));
+    }
+
     [Fact]
     public async Task WriteSavesTheEditedImageUnderItsOwnName()
     {
