@@ -32,9 +32,9 @@ for (int i = 0; i <= m_NoOfCurves; i++)
 m_pCurves[i].Normalise(m_UpperBound); m_pCurves[i].FitN(14, out _, v, n2); Port.popPrefix(); }
 return true; }
 /// <summary>
-/// Compares the spread at the peak with the troughs on either side. The result is -1 when both
-/// sides spread more, 1 when both spread less, and 0 when the sides are mixed or the trough lookup
-/// fails.
+/// Compares the level (maximum plus minimum) at the peak with the troughs on either side. The
+/// result is -1 when both sides are higher, 1 when both are lower, and 0 when the sides are mixed
+/// or the trough lookup fails.
 /// </summary>
 public int GetPeakInversion(int pk_pos){ int left_index, right_index; double left_pos, right_pos;
 if (!GetTroughDetails(m_NoOfCurves, pk_pos, out left_index, out left_pos, out right_index, out right_pos)) { return 0; }
