@@ -173,8 +173,15 @@ internal class Program
 
     if(ren.fileOutput != null && ren.fileOutput.Length > 0)
     {
-      await File.WriteAllBytesAsync(ren.fileOutput, bitmap);
-      return new { imageFile = ren.fileOutput };
+      // the file is kept in the loaded image's folder; a name alone is taken there
+      var folder = Path.GetDirectoryName(Path.GetFullPath(srv.path!))!;
+      var fileOutput = Path.GetFullPath(ren.fileOutput, folder);
+      if(Path.GetDirectoryName(fileOutput) != folder)
+      {
+        throw new UnauthorizedAccessException($"fileOutput must be in {folder}");
+      }
+      await File.WriteAllBytesAsync(fileOutput, bitmap);
+      return new { imageFile = fileOutput };
     }
     else
       return new ByteArrayResponse("image/png", bitmap);

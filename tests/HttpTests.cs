@@ -121,6 +121,10 @@ public class HttpTests(Server server)
         using var rendered = await png(await server.Get("render?props=" + query(props)));
         Assert.Equal((8, 4), (rendered.Width, rendered.Height));
         Assert.Equal([new Rgba32(255, 0, 0), new Rgba32(128, 255, 0), new Rgba32(0, 0, 255)], [rendered[0, 3], rendered[2, 0], rendered[5, 1]]);
+
+        // fileOutput names a file in the image's folder, never one elsewhere
+        Assert.Equal(HttpStatusCode.InternalServerError, (await server.Get("render?props=" + query(props with { fileOutput = Path.Combine(Path.GetTempPath(), "rg.png") }))).StatusCode);
+        Assert.Equal(server.File("rg.png"), (await server.GetJson("render?props=" + query(props with { fileOutput = "rg.png" }))).GetProperty("imageFile").GetString());
     }
 
     [Fact]
@@ -131,6 +135,12 @@ public class HttpTests(Server server)
         using var cut = await png(await server.Get("linecutout?props=" + query(props)));
         Assert.Equal(1, cut.Width);
         Assert.Equal([30, 31, 32, 33, 34, 35], Enumerable.Range(0, cut.Height).Select(y => (int)cut[0, y].R));
+
+        // a repeated point changes nothing; a click is the one row at its point
+        using var repeated = await png(await server.Get("linecutout?props=" + query(props with { points = new[] { props.points[0], new { x = 3.0, y = 3.0 }, new { x = 3.0, y = 3.0 }, props.points[1] } })));
+        Assert.Equal([30, 31, 32, 33, 34, 35], Enumerable.Range(0, repeated.Height).Select(y => (int)repeated[0, y].R));
+        using var click = await png(await server.Get("linecutout?props=" + query(props with { points = new[] { new { x = 4.0, y = 5.0 } } })));
+        Assert.Equal((1, 1, 54), (click.Width, click.Height, (int)click[0, 0].R));
     }
 
     [Fact]
@@ -199,6 +209,11 @@ public class HttpTests(Server server)
         // pixels that touch only at a corner are separate objects, on either side
         await server.Load(tiff("corners.tif", 5, 2, (x, y) => (x, y) is (1, 0) or (0, 1) or (3, 0) or (4, 1) ? 200 : 10));
         Assert.Equal(4, (await server.Post("detectobjects", new { slice = slice(), aoi = new { x = 0, y = 0, w = 5, h = 2 }, minArea = 1, threshold = 100.0 })).GetArrayLength());
+
+        // two parts joined on row 3, where a run on row 4 touches only the first: one object
+        string[] joined = ["#########", "#.......#", "#..####.#", "#..#.####", "#........"];
+        await server.Load(tiff("joined.tif", 9, 5, (x, y) => joined[y][x] == '#' ? 200 : 10));
+        Assert.Equal(1, (await server.Post("detectobjects", new { slice = slice(), aoi = new { x = 0, y = 0, w = 9, h = 5 }, minArea = 1, threshold = 100.0 })).GetArrayLength());
     }
 
     // 200x200, background 20, six round spots of 200 (radius 8)

@@ -86,22 +86,24 @@ public class TiffTests
         Assert.Equal(Verification.NotVerified, img.cyverification);
     }
 
-    // none: the grey itself; GreyResponseCurve 2*i in hundredths; MelanieOD -log10(1 - i/256);
-    // TL calibration table; Molecular Dynamics .gel: square-root data at scale 1/2
+    // none: the grey itself; GreyResponseCurve 2*i in hundredths; MelanieOD -log10(1 - i/256), or
+    // with a maximum of 1 -log10(1 - i/65535); TL calibration table; Molecular Dynamics .gel:
+    // square-root data at scale 1/2
     [Theory]
     [InlineData("none", 128, 128.0)]
     [InlineData("curve", 128, 2.56)]
     [InlineData("melanie", 128, 0.30103)]
+    [InlineData("melanie16", 32768, 0.30104)]
     [InlineData("tl", 2, 0.75)]
     [InlineData("gel", 50000, 1.25e9)]
     public async Task TheTagsChooseTheCalibration(string kind, int grey, double expected)
     {
         Mode.ParseGEL = true;
-        var melanie = "<?xml version=\"1.0\"?><M><Curve><MaxGreyLevel>256</MaxGreyLevel><Parameters><Coef1>0</Coef1><Coef2>-1</Coef2><Coef3>0</Coef3></Parameters></Curve></M>";
+        var melanie = "<?xml version=\"1.0\"?><M><Curve><MaxGreyLevel>" + (kind == "melanie16" ? 1 : 256) + "</MaxGreyLevel><Parameters><Coef1>0</Coef1><Coef2>-1</Coef2><Coef3>0</Coef3></Parameters></Curve></M>";
         Entry[] tags = kind switch
         {
             "curve" => [Short(291, [.. Enumerable.Range(0, 256).Select(i => (ushort)(2 * i))])],
-            "melanie" => [Undefined(36864, [0, 0, 0, 0, 7, 0, (byte)melanie.Length, 0, .. Encoding.UTF8.GetBytes(melanie)])],
+            "melanie" or "melanie16" => [Undefined(36864, [0, 0, 0, 0, 7, 0, (byte)melanie.Length, 0, .. Encoding.UTF8.GetBytes(melanie)])],
             "tl" => [Ascii(50502, "<calibration><curveType>POLY2</curveType><lookupTable><double>0.25</double><double>0.5</double><double>0.75</double></lookupTable></calibration>")],
             "gel" => [Long(33445, 2), Rational(33446, 1, 2)],
             _ => [],

@@ -306,12 +306,14 @@ namespace CALTADEX.f
     {
         public static RasterizedLine rasterizeLine(Vec2i[] splinePoints)
         {
+            // Repeated points are dropped first: a zero-length step makes the spline non-finite.
             // The sample count is the summed length of the stroke's segments, truncated to an int,
-            // so roughly one sample per pixel of travel. At least two points are needed: an empty
-            // array makes Enumerable.Range throw, and a stroke shorter than two pixels gives a
-            // count below 2, which makes the spacing in InterpolateXY non-finite.
+            // so roughly one sample per pixel of travel. An empty array makes Enumerable.Range
+            // throw. A stroke shorter than two pixels, such as a click, is taken as its own points,
+            // as a count below 2 makes the spacing in InterpolateXY non-finite.
+            splinePoints = splinePoints.distinctPoints().ToArray();
             var count = (int)Enumerable.Range(1, splinePoints.Length - 1).Select(i => Vec2.distance(splinePoints[i - 1], splinePoints[i])).Sum();
-            (var xs, var ys) = Cubic.InterpolateXY(splinePoints, count);
+            (var xs, var ys) = count < 2 ? (splinePoints.Select(p => (double)p.x).ToArray(), splinePoints.Select(p => (double)p.y).ToArray()) : Cubic.InterpolateXY(splinePoints, count);
 
             // The casts truncate toward zero, so nearby samples often land on the same pixel. Only
             // consecutive repeats are dropped, which keeps the order of the stroke and keeps
@@ -334,8 +336,7 @@ namespace CALTADEX.f
                 double dist = Math.Max(Math.Abs(ipts[j].x - ipts[j - 1].x), Math.Abs(ipts[j].y - ipts[j - 1].y));
                 // k stops before dist, so each segment emits its start pixel but not its end
                 // pixel. The next segment supplies that end, but the very last point of ipts is
-                // never emitted. With a single distinct point q stays empty while bounds still
-                // covers that point.
+                // never emitted. A single distinct point is added on its own below.
                 for (int k = 0; k < dist; k++)
                 {
                     // This is a DDA step along the longer axis, so there is one pixel per step
@@ -344,6 +345,8 @@ namespace CALTADEX.f
                     q.Add(new Vec2i((int)(ipts[j - 1].x + (ipts[j].x - ipts[j - 1].x) * (k / dist)), (int)(ipts[j - 1].y + (ipts[j].y - ipts[j - 1].y) * (k / dist))));
                 }
             }
+            if (ipts.Length == 1)
+                q.Add(ipts[0]);
             // bounds is built from the min and max pixels through Recti.bounds, so w and h are
             // x1-x0 and y1-y0. A horizontal run from x=3 to x=7 gets w=4, and a single pixel gets
             // w=0.

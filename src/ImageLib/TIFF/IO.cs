@@ -89,7 +89,7 @@ public class AzureEDRCalibration : ICalibration
 
     public double lookup(int i)
     {
-        return Math.Pow(i, 1.5);
+        return Math.Pow(i, 1.5) * scale;
     }
 }
 public static class IO

@@ -92,19 +92,19 @@ public class MelanieCalibration : ICalibration
 
     public string unit => "OD";
     public double min => lookup(0);
-    public double max => lookup((int)maxGrayLevel);
+    public double max => lookup(maxGrayLevel > 1 ? (int)maxGrayLevel : 65535);
     public IDictionary<string, string> metadata { get; private set; }
     public double lookup(int i)
     {
         // g is log10 of the remaining fraction. For i=64 and max 256, g = log10(0.75) ≈ -0.125. At
         // or above max it is held at log10(1/256) ≈ -2.408. A max of 1 or less switches to a
-        // 16-bit scale of 65535.
+        // 16-bit scale of 65535, held the same way at 65535 and above.
         var g = maxGrayLevel > 1 ?
             (i >= maxGrayLevel ?
                 Math.Log10(1.0 / maxGrayLevel) :
                 Math.Log10(1 - i / maxGrayLevel)) :
-            (i >= maxGrayLevel ?
-                Math.Log10(0) :
+            (i >= 65535 ?
+                Math.Log10(1.0 / 65535) :
                 Math.Log10((65535 - i) / 65535.0));
 
         // Optical density is a quadratic in g, using Coef1, Coef2 and Coef3 as the coefficients.

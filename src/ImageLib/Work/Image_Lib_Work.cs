@@ -405,6 +405,7 @@ namespace CALTADEX.ImageLib.Work
 
                 // Insert scanline into matching descriptor, or new descriptor if no hit
                 DetectedObject o = new([sline]);
+                int merged = 0;
                 
                 for (int j = pending.Count - 1; j >= 0; j--)
                 {
@@ -412,8 +413,13 @@ namespace CALTADEX.ImageLib.Work
                     {
                         o.body.InsertRange(0, pending[j].body);
                         pending.RemoveAt(j);
+                        merged++;
                     }
                 }
+                // Bodies joined one after another are back in row order, which the backward scan
+                // of objectOverlapsScanline needs
+                if (merged > 1)
+                    o.body.Sort((a, b) => a.y != b.y ? a.y.CompareTo(b.y) : a.x.CompareTo(b.x));
                 pending.Add(o);
 
                 // Determine if we can close out any descriptors we've been working on

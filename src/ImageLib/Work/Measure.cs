@@ -65,7 +65,7 @@ public static class Measure
 		var results = new object[slices.Length][];
 		// Precompute shape rasters
 		//
-		var rasterized = shapes.AsParallel().Select(
+		var rasterized = shapes.AsParallel().AsOrdered().Select(
 			s =>
 			{
 				if ((s.kind == "line" || s.kind == "curve") && pointsRepresentVerticalLine(s.points))

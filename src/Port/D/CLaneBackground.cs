@@ -418,11 +418,11 @@ internal class CLaneBackground
                 m_pBackground[i] = nAvValue;
             }
         }
-        // Volumes are recalculated before the base points are resampled and the type is set, so
-        // they reflect the new curve.
+        // Volumes are recalculated and the type is set before the base points are resampled, so
+        // both follow the new curve.
         m_pChannel.m_pLane.CalcVolumes(bBackNetVol: true);
-        SetManBasePoints();
         SetBackgroundType(6);
+        SetManBasePoints();
     }
 
     /// <summary>
@@ -477,8 +477,8 @@ internal class CLaneBackground
         backRect = back_rect;
         SetBackgroundArray(pBackground);
         ResetBackground(m_pChannel.GetLaneHeight());
-        SetManBasePoints();
         SetBackgroundType(7);
+        SetManBasePoints();
     }
 
     /// <summary>

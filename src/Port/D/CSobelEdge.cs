@@ -3,8 +3,7 @@ protected bool[] m_pEdges;protected int m_Width;protected int m_Height;protected
 public bool[] GetEdgeData() { return m_pEdges; }public CSobelEdge() { m_pEdges = null; m_Width = m_Height = 0; }
 /// <summary>
 /// Returns false only for a missing image. A zero threshold means pick one automatically. For
-/// SOBEL_COMBINED both filters run but no edge map is built, so GetEdgeData keeps its previous
-/// contents.
+/// SOBEL_COMBINED each filter is thresholded on its own and a pixel that either marks is an edge.
 /// </summary>
 public bool DetectEdges(CTiff.CroppedTiff pOriginalTiff, CRect AOI, eEdgeType type, int threshold = 0) { if (pOriginalTiff == null) { return false; }
 int[,] xs = new int[,] { { 1, 2, 1 }, { 0, 0, 0 }, { -1, -2, -1 } };
@@ -22,7 +21,10 @@ pSobelVTiff = pOriginalTiff.crop(m_AOI, false); CFilter f = new CFilter("Sobel V
 if (type == eEdgeType.SOBEL_VERTICAL) { if (threshold == 0) { AutoSelectThreshold(pSobelVTiff, out threshold); }
 Threshold(pSobelVTiff, threshold); } else if (type == eEdgeType.SOBEL_HORIZONTAL) {
 if (threshold == 0) { AutoSelectThreshold(pSobelHTiff, out threshold); }
-Threshold(pSobelHTiff, threshold); }
+Threshold(pSobelHTiff, threshold); } else { int hThreshold = threshold, vThreshold = threshold;
+if (threshold == 0) { AutoSelectThreshold(pSobelHTiff, out hThreshold); AutoSelectThreshold(pSobelVTiff, out vThreshold); }
+Threshold(pSobelVTiff, vThreshold); bool[] vEdges = m_pEdges; Threshold(pSobelHTiff, hThreshold);
+for (int i = 0; i < m_pEdges.Length; i++) { m_pEdges[i] |= vEdges[i]; } }
 return true; }public void Threshold(CTiff.CroppedTiff pTiff, int threshold)
 { if (null == pTiff) { return; }
 m_Width = pTiff.GetImageWidth(); m_Height = pTiff.GetImageHeight(); m_pEdges = new bool[m_Width * m_Height];

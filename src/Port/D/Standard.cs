@@ -77,10 +77,10 @@ if (strMWUnitsFrom == "Molecular Weight" && strMWUnitsTo == "Molecular Weight (k
 if (strMWUnitsFrom == "Base Pairs" && strMWUnitsTo == "Base Pairs (kb)") { return 1e-3; } if (strMWUnitsFrom == "Base Pairs (kb)" && strMWUnitsTo == "Base Pairs") { return 1e3; }
 if (strMWUnitsFrom == "Bases" && strMWUnitsTo == "Bases (kb)") { return 1e-3; } if (strMWUnitsFrom == "Bases (kb)" && strMWUnitsTo == "Bases") { return 1e3; } return 1.0; }
 /// <summary>
-/// strMWValue is passed by value, so the formatted text never reaches the caller; only the boolean
-/// result is visible.
+/// strMWValue receives the formatted text; the result says whether the type is one of the known
+/// ones.
 /// </summary>
-public bool FormatMWValue(string strMWType, double dMWValue, string strMWValue)
+public bool FormatMWValue(string strMWType, double dMWValue, out string strMWValue)
 { if (strMWType == "pI (Ascending)" || strMWType == "pI (Descending)")
 { strMWValue = $"{dMWValue:f2}"; return true; } else if (strMWType == "Molecular Weight (kDa)" || strMWType == "Base Pairs (kb)" || strMWType == "Bases (kb)")
 { strMWValue = $"{dMWValue:f3}"; return true; } else if (strMWType == "Molecular Weight" || strMWType == "Base Pairs" || strMWType == "Bases")
